@@ -305,7 +305,7 @@ namespace DraleVia
             if (ZNet.instance && ZDOMan.instance != null) foreach (var peer in ZNet.instance.GetPlayerList()) if (peer.m_name == name && PlayerId(ZDOMan.instance.GetZDO(peer.m_characterID)) != playerId) return false;
             return true;
         }
-        internal static string PlayerName(long playerId, string saved)
+        internal static string PlayerName(long playerId, string saved = null)
         {
             var player = FindPlayer(playerId); if (player) return player.GetPlayerName();
             if (!string.IsNullOrEmpty(saved)) return saved;
@@ -352,4 +352,9 @@ namespace DraleVia
         }
         internal static string Label(Tameable tame) { return tame.GetHoverName(); }
     }
+
+    /// Player commands; the wire carries their int values.
+    internal enum Command { Claim, Release, Transfer, Follow, Wander, Aggressive, Passive, Defensive, Guard, SetDistance, OfferLoan, RecallLoan, ReturnLoan, Reassure }
+
+    internal enum FollowMovement { Approach, BackOff, Hold }
 }

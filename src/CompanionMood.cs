@@ -75,7 +75,7 @@ namespace DraleVia
         }
 
         internal static string Text(Character creature, ZDO data) =>
-            MoodRules.Description(Current(data), Loyalty.Display(creature, data) ?? 0f, Content(data, Loyalty.Now));
+            MoodRules.Description(Current(data), Loyalty.Display(creature, data) ?? 0, Content(data, Loyalty.Now));
 
         /// <summary>
         /// Clearing first stops an old target, swing mark or stagger flag from leaking into the new
@@ -239,4 +239,9 @@ namespace DraleVia
             return closest;
         }
     }
+
+    /// <summary>
+    /// Stored as an int on the creature's data; 0 reads as no mood.
+    /// </summary>
+    internal enum CreatureMood { Normal = 0, Scared, Lazy, Distracted, Independent, Vicious, Rebellious, Angry, Destructive }
 }

@@ -106,4 +106,9 @@ namespace DraleVia
             player != 0 && (CanControl(player) && (Owner != 0 || unclaimedFollow) ||
                             Owner != 0 && Borrower == 0 && Controller == 0 && Loanable);
     }
+
+    /// <summary>
+    /// The stored combat codes that Rules.Decide writes.
+    /// </summary>
+    internal enum CombatMode { Aggressive = 0, Passive = 1, Defensive = 2, Guard = 3 }
 }

@@ -388,7 +388,7 @@ internal static class CreaturePatches {
     var mood = character ? Loyalty.Display(character, data) : null;
     if (mood is not null) text += "\n<color=#e2c28c>Trust " + mood.Value + "%</color>";
     // An active mood is shown beneath the trust value.
-    if (mood is not null && CompanionMood.Current(data) != CompanionMood.State.None)
+    if (mood is not null && CompanionMood.Current(data) != CreatureMood.Normal)
       // Hover is TextMeshPro rich text, not legacy Unity GUI markup, so color is explicit.
       text += "\n<color=#e2c28c>" + HoverSafe(character.GetHoverName() + " " + CompanionMood.Text(character, data)) + "</color>";
     text += "\n<color=#e2c28c>" + HoverSafe(GameAccess.OwnershipText(state)) + "</color>";

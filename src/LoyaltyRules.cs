@@ -23,6 +23,11 @@ readonly struct LoyaltyProfile
         GainScale = gainScale; LossScale = lossScale; StartingStarPenalty = startingStarPenalty; }
 }
 
+/// <summary>
+/// What a destructive mood may strike besides the environment; sent as its int value.
+/// </summary>
+enum DestructiveTargets { EnvironmentOnly, CraftingStations, PlayerStructures }
+
 readonly struct MoodOptions
 {
     internal readonly bool DestructiveEnabled;

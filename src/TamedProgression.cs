@@ -12,6 +12,11 @@ namespace DraleVia;
 /// A berry and a few skill levels are not a character build. Natural tames that survive acquire high-magnitude,
 /// unique bonuses as owner skills and raise bond steadily. This added progression can be disabled.
 /// </summary>
+/// <summary>
+/// How a creature came to be domestic; stored as an int on its data.
+/// </summary>
+enum DomesticOrigin { Unknown, Tamed, Offspring }
+
 static class TamedProgression
 {
     /// <summary>
@@ -285,7 +290,7 @@ static class TamedProgression
             || !entry.View.IsValid() || !entry.View.IsOwner())
             return;
         Loyalty.TransferGrowth(previous, entry.View.GetZDO());
-        Refresh(entry, healthFraction: healthFraction);
+        Refresh(entry, fraction: healthFraction);
     }
 
     internal static void Refresh(Character character, float? healthFraction = null,
