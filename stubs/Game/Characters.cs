@@ -233,6 +233,8 @@ public sealed class Player : Humanoid
         m_faction = Faction.Players;
         m_skills = GetComponent<Skills>() ?? gameObject.AddComponent<Skills>();
         s_players.Add(this);
+        // The owner keeps the player's health in the object data, where other peers read it.
+        if (m_nview && m_nview.IsOwner()) SetHealth(GetHealth());
     }
 
     public override void OnDestroy()
@@ -367,7 +369,13 @@ public class StatusEffect : ScriptableObject
     public float m_time;
     public Character m_character;
 
-    public StatusEffect Clone() => (StatusEffect)Instantiate(this);
+    /// <summary>A copy under the same name, which HaveStatusEffect and AddStatusEffect look up.</summary>
+    public StatusEffect Clone()
+    {
+        var copy = (StatusEffect)Instantiate(this);
+        copy.name = name;
+        return copy;
+    }
     public virtual void ModifySpeed(float baseSpeed, ref float speed) { }
 }
 
