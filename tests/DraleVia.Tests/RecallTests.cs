@@ -1,4 +1,3 @@
-using System;
 using System.Linq;
 using UnityEngine;
 using Xunit;
@@ -43,6 +42,30 @@ public sealed class RecallTests : WorldTest
         World.Step(20);
     }
 
+    private ZDO Bank => GameAccess.Objects.Values.SingleOrDefault(z => z.GetPrefab() == RecallContent.BankHash);
+    private static string[] Drawn => Engine.Drawn.Select(line => line.Trim()).ToArray();
+
+    private Piece ward;
+
+    /// <summary>A monument 3 m from the player, inside a ward the player built; its view is opened.</summary>
+    private RecallMonument Monument(int cores)
+    {
+        World.Player.GetInventory().AddItem(World.Items.GetItemPrefab("SurtlingCore"), cores);
+        (ward = World.Spawn("guard_stone", new Vector3(0, 0, -5)).GetComponent<Piece>()).SetCreator(100);
+        var monument = World.Spawn(RecallContent.Monument, new Vector3(3, 0, 0)).GetComponent<RecallMonument>();
+        Assert.True(monument.Interact(World.Player, false, false));
+        World.Step();
+        return monument;
+    }
+
+    private void Click(params string[] buttons)
+    {
+        foreach (var button in buttons) Engine.Click(button);
+        World.Step(15);
+    }
+
+    private int Cores => World.Player.GetInventory().CountItems(RecallContent.CoreName);
+
     private static long Left(Player player) => RecallContent.CooldownUntil(player) - RecallContent.Now;
 
     [Fact]
@@ -76,7 +99,7 @@ public sealed class RecallTests : WorldTest
         Begin();
         Equip(3);
         World.Player.RaiseSkill(Skills.SkillType.BloodMagic, 465); // level 30: costs * 0.9
-        var near = Pet(40);
+        var local = Pet(40);
         var remote = Pet(0, 40);
         World.AddPeer(7, "Bjorn", 200, new Vector3(0, 0, 60));
         remote.SetOwner(7);
@@ -91,7 +114,7 @@ public sealed class RecallTests : WorldTest
         World.Step(20);
 
         Assert.Equal("Recalled 2 companions.", Said);
-        Assert.InRange(near.GetPosition().magnitude, 3f, 16f);
+        Assert.InRange(local.GetPosition().magnitude, 3f, 16f);
         Assert.Equal((77.5f, 64f), (World.Player.GetHealth(), World.Player.GetEitr()));
         Assert.InRange(Left(World.Player), 539, 540);
         // A new session of the same character finds the sickness in its custom data.
@@ -103,7 +126,7 @@ public sealed class RecallTests : WorldTest
         Player.m_localPlayer = again;
         again.m_rightItem = World.Player.m_rightItem;
         World.Step(60);
-        Assert.True(again.GetSEMan().HaveStatusEffect("Dordetor_MagicSickness".GetStableHashCode()));
+        Assert.InRange(again.GetSEMan().AddStatusEffect("Dordetor_MagicSickness".GetStableHashCode()).m_ttl, 159, 160);
 
         again.StartAttack(null, false);
         Assert.Matches(@"^Staff of Recall ready in (9:00|8:59)\.$", Said);
@@ -118,12 +141,12 @@ public sealed class RecallTests : WorldTest
         Cast();
         Assert.Equal("Recalled 1 companion.", Said);
         World.Player.m_customData.Clear();
-        Pet(0, 40);
+        var pet = Pet(0, 40);
 
         Cast();
 
         Assert.Equal("Your Staff of Recall is still on cooldown.", Said);
-        Assert.Equal(Left(World.Player), -RecallContent.Now);
+        Assert.Equal(new Vector3(0, 0, 40), pet.GetPosition());
     }
 
     [Fact]
@@ -152,5 +175,106 @@ public sealed class RecallTests : WorldTest
         Assert.Equal("You have no distant followers to recall.", Said);
         Assert.Equal(new Vector3(15, 0, 0), pet.GetPosition());
         Assert.Equal(100f, World.Player.GetHealth());
+    }
+
+    [Fact]
+    public void MonumentOpensInsideWardAccessAndListsOwnCompanions()
+    {
+        Begin();
+        Pet(40);
+        Pet(0, 40, owner: 200);
+        var monument = Monument(0);
+
+        Assert.Contains("Stored Surtling Cores: 0", Drawn);
+        Assert.Equal("[○ Wolf · 37 m · following]", Assert.Single(Drawn, line => line.StartsWith("[○")));
+        ward.SetCreator(200);
+        Assert.False(monument.Interact(World.Player, false, false));
+    }
+
+    [Fact]
+    public void MonumentStoresDepositedCoresInItsBank()
+    {
+        Begin();
+        Monument(7);
+
+        Click("Deposit 1");
+        Click("Deposit 5");
+
+        Assert.Equal(6, Bank.GetInt(Balance));
+        Assert.Equal(1, Cores);
+        Assert.Equal("Stored 5 Surtling Cores.", Said);
+        Assert.Contains("Stored Surtling Cores: 6", Drawn);
+    }
+
+    [Theory]
+    [InlineData(3, "Choose one or five Surtling Cores.")]
+    [InlineData(5, "Carry 5 Surtling Cores to charge the monument.")]
+    public void MonumentRefusesOtherDeposits(int amount, string refusal)
+    {
+        Begin();
+        var monument = Monument(1);
+
+        RecallNetwork.DepositCore(GameAccess.Data(monument).m_uid, amount);
+        World.Step(2);
+
+        Assert.Equal(refusal, Said);
+        Assert.Equal(1, Cores);
+        Assert.Equal(0, Bank?.GetInt(Balance) ?? 0);
+    }
+
+    [Fact]
+    public void MonumentRecallsSelectedCompanionsForCores()
+    {
+        Begin();
+        var pets = Enumerable.Range(0, 5).Select(i => Pet(40 + 3 * i, 0, follow: i > 1)).ToArray();
+        Monument(6);
+        Click("Deposit 1");
+        Click(Drawn.Where(l => l.StartsWith("[○")).Take(4).Select(l => l.Trim('[', ']')).ToArray());
+
+        Click("Recall selected");
+        Assert.Equal("The monument needs 2 Surtling Cores.", Said);
+        Click("Deposit 5");
+        Click("Recall selected");
+
+        Assert.Equal("Recalled 4 companions. Used 2 Surtling Cores.", Said);
+        Assert.Equal(4, Bank.GetInt(Balance));
+        Assert.All(pets[..4], pet => Assert.InRange((pet.GetPosition() - new Vector3(3, 0, 0)).magnitude, 3f, 16f));
+        Assert.Equal(new Vector3(52, 0, 0), pets[4].GetPosition());
+    }
+
+    [Fact]
+    public void MonumentRecallThatMovesNobodyRefundsTheCores()
+    {
+        Begin();
+        World.AddPeer(7, "Bjorn", 200, new Vector3(0, 0, 60));
+        Pet(40).SetOwner(7);
+        Monument(1);
+        Click("Deposit 1");
+        Click(Drawn.Single(l => l.StartsWith("[○")).Trim('[', ']'));
+
+        Click("Recall selected");
+        Assert.Equal(0, Bank.GetInt(Balance));
+        var package = (ZPackage)ZRoutedRpc.instance.Sent.Single(c => c.Method == "KC_RecallMove_v1").Arguments[0];
+        ZRoutedRpc.instance.Deliver(7, "KC_RecallMoved_v1", package.ReadLong(), package.ReadZDOID(), false);
+        World.Step(20);
+
+        Assert.Equal("No companions could be recalled.", Said);
+        Assert.Equal(1, Bank.GetInt(Balance));
+    }
+
+    [Fact]
+    public void BankKeepsItsOwnerAndGoesWithItsMonument()
+    {
+        Begin();
+        var monument = Monument(1);
+        Click("Deposit 1");
+        var bank = Bank;
+
+        ZDOMan.instance.ReleaseNearbyZDOS(new Vector3(500, 0, 0), 1);
+        Assert.Equal((1L, 0L), (bank.GetOwner(), GameAccess.Data(monument).GetOwner()));
+        monument.GetComponent<ZNetView>().Destroy();
+        World.Step(20);
+
+        Assert.Null(Bank);
     }
 }
