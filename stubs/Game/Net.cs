@@ -147,6 +147,16 @@ public sealed class ZDOMan
         return zdo;
     }
 
+    /// <summary>Another peer's object: its data arrives under the id that peer gave it, with no owner yet.</summary>
+    public ZDO CreateNewZDO(ZDOID uid, Vector3 position, int prefabHash = 0)
+    {
+        var zdo = new ZDO { m_uid = uid };
+        zdo.SetPosition(position);
+        zdo.SetPrefab(prefabHash);
+        m_objectsByID.Add(uid, zdo);
+        return zdo;
+    }
+
     public ZDO GetZDO(ZDOID id) => id == ZDOID.None ? null : m_objectsByID.TryGetValue(id, out var zdo) ? zdo : null;
 
     public void DestroyZDO(ZDO zdo)
@@ -328,6 +338,8 @@ public sealed class ZNetView : MonoBehaviour
 {
     public const long Everybody = 0L;
     public bool m_persistent;
+    /// <summary>Data that arrived from another peer: the next view to wake takes it instead of new data.</summary>
+    public static ZDO m_initZDO;
     private ZDO m_zdo;
     private readonly Dictionary<int, Delegate> m_functions = new Dictionary<int, Delegate>();
 
@@ -335,7 +347,8 @@ public sealed class ZNetView : MonoBehaviour
     {
         if (ZDOMan.instance == null) return;
         var prefab = gameObject.name.Replace("(Clone)", "").Trim();
-        m_zdo = ZDOMan.instance.CreateNewZDO(transform.position, prefab.GetStableHashCode());
+        m_zdo = m_initZDO ?? ZDOMan.instance.CreateNewZDO(transform.position, prefab.GetStableHashCode());
+        m_initZDO = null;
         m_zdo.Persistent = m_persistent;
         if (ZNetScene.instance) ZNetScene.instance.m_instances[m_zdo.m_uid] = this;
     }
