@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using UnityEngine;
 using Xunit;
@@ -185,5 +186,245 @@ public sealed class LoyaltyTests : WorldTest
         tame.m_rider = null;
         World.Step(1, 11f);
         Assert.False(wolf.IsTamed());
+    }
+
+    [Fact]
+    public void AfterBehaviorCheckSecondsAMoodStartsAndAnIndependentOneStopsFollowing()
+    {
+        Begin("Loyalty/Species=Wolf:5,5,0,0,1,1,10", "Loyalty/BehaviorCheckSeconds=15", "Loyalty/BaseMisbehaviorChance=100");
+        var tame = Companion();
+        // The roll passes (0.43 against 0.9) and draws 45, Independent at trust below 20.
+        UnityEngine.Random.InitState(9);
+
+        World.Step(95, 0.1f);
+        Assert.Equal(CreatureMood.Normal, CompanionMood.Current(Data(tame)));
+        World.Step(200, 0.1f);
+
+        Assert.Equal(CreatureMood.Independent, CompanionMood.Current(Data(tame)));
+        Assert.Contains("Wolf is doing its own thing.", World.Hud.m_messages);
+        Assert.Null(tame.GetComponent<MonsterAI>().GetFollowTarget());
+        Order(tame, Command.Follow);
+        Assert.Equal("This companion is doing its own thing. Try again when it settles.", Said);
+    }
+
+    [Fact]
+    public void MildMoodsActThroughTheAi()
+    {
+        Begin();
+        var tame = Companion(8f);
+        var ai = tame.GetComponent<MonsterAI>();
+
+        Mood(tame, CreatureMood.Lazy);
+        World.Step();
+        var at = tame.transform.position;
+        World.Step(25);
+        Assert.Equal(at.x, tame.transform.position.x, 4);
+
+        Mood(tame, CreatureMood.Distracted);
+        World.Step(25);
+        Assert.Equal(CompanionMood.Destination(Data(tame), Vector3.zero).x, ai.m_destination.x, 4);
+
+        var greyling = World.Spawn("Greyling", tame.transform.position + new Vector3(2f, 0f, 0f)).GetComponent<Character>();
+        Mood(tame, CreatureMood.Scared, greyling);
+        World.Step(25);
+        Assert.True(ai.m_fleeing);
+        Assert.True(Vector3.Distance(greyling.transform.position, tame.transform.position) > 2f);
+    }
+
+    [Theory]
+    [InlineData("Vicious", true)]
+    [InlineData("Rebellious", false)]
+    [InlineData("Angry", false)]
+    public void HostileMoodsAttackTheirVictim(string mood, bool once)
+    {
+        Begin();
+        var tame = Companion();
+        Mood(tame, Enum.Parse<CreatureMood>(mood));
+        var hits = 0;
+        var health = World.Player.GetHealth();
+
+        for (var frame = 0; frame < 250; frame++, World.Step())
+            if (World.Player.GetHealth() < health) { hits++; health = World.Player.GetHealth(); }
+
+        if (once) Assert.Equal(CreatureMood.Normal, CompanionMood.Current(Data(tame)));
+        Assert.True(once ? hits == 1 : hits > 1, hits + " hits");
+    }
+
+    [Theory]
+    [InlineData("EnvironmentOnly", "rock", true)]
+    [InlineData("EnvironmentOnly", "wall", false)]
+    [InlineData("CraftingStations", "station", true)]
+    [InlineData("CraftingStations", "wall", false)]
+    [InlineData("PlayerStructures", "wall", true)]
+    public void DestructiveMoodStrikesTheNearestBreakablePropItMay(string targets, string kind, bool struck)
+    {
+        Begin("Moods/DestructiveTargets=" + targets);
+        var prefab = Engine.Prefab(kind);
+        prefab.AddComponent<ZNetView>();
+        prefab.AddComponent<BoxCollider>();
+        if (kind == "rock") prefab.AddComponent<Destructible>();
+        else { prefab.AddComponent<Piece>(); prefab.AddComponent<WearNTear>(); }
+        if (kind == "station") prefab.AddComponent<CraftingStation>();
+        World.Scene.m_prefabs.Add(prefab);
+        var prop = World.Spawn(kind, new Vector3(3f, 0f, 5f));
+        if (kind != "rock") prop.GetComponent<Piece>().SetCreator(Me);
+        var tame = Companion();
+
+        Mood(tame, CreatureMood.Destructive);
+        World.Step(200);
+
+        Assert.Equal(struck, !prop || Data(prop.transform).GetFloat(ZDOVars.s_health, 100f) < 100f);
+    }
+
+    [Fact]
+    public void MoodsEndAtTheirDeadlineByPettingOrByACommand()
+    {
+        Begin();
+        var tame = Companion();
+        CreatureMood Current() => CompanionMood.Current(Data(tame));
+
+        Mood(tame, CreatureMood.Lazy);
+        World.Net.m_netTime += 26;
+        Assert.Equal(CreatureMood.Normal, Current());
+
+        Mood(tame, CreatureMood.Lazy);
+        World.Step(60);
+        UnityEngine.Random.InitState(1);
+        tame.Interact(World.Player, false, false);
+        Assert.Equal("Wolf settles down.", Said);
+        Assert.Equal(CreatureMood.Normal, Current());
+
+        Mood(tame, CreatureMood.Independent);
+        Order(tame, Command.Reassure);
+        Assert.Equal("This companion has no mild mood to reassure.", Said);
+        Order(tame, Command.Passive);
+        Assert.Equal(CreatureMood.Independent, Current());
+
+        foreach (var command in new[] { Command.Reassure, Command.Aggressive })
+        {
+            Mood(tame, CreatureMood.Lazy);
+            UnityEngine.Random.InitState(1);
+            Order(tame, command);
+            Assert.Equal(CreatureMood.Normal, Current());
+        }
+    }
+
+    [Fact]
+    public void BondGrowsWithPresencePettingFeedingAndCombatAndDecaysAway()
+    {
+        Begin();
+        var tame = Companion();
+        float Bond() => CompanionBond.Value(Data(tame), Me);
+        var start = Bond();
+
+        World.Step(2, 11f);
+        var present = Bond();
+        Assert.True(present > start);
+
+        tame.Interact(World.Player, false, false);
+        Assert.Equal(present + 0.75f, Bond(), 3);
+
+        var inventory = World.Player.GetInventory();
+        inventory.AddItem(World.Items.GetItemPrefab("RawMeat"), 1);
+        World.Player.DropItem(inventory, inventory.GetAllItems()[0], 1);
+        tame.OnConsumedItem(Engine.FindAll<ItemDrop>().Single());
+        Assert.Equal(present + 1.25f, Bond(), 3);
+
+        var greyling = World.Spawn("Greyling", new Vector3(4f, 0f, 0f)).GetComponent<Character>();
+        Assert.True(tame.GetComponent<Humanoid>().StartAttack(greyling, false));
+        Assert.Equal(present + 1.5f, Bond(), 3);
+
+        // A tenth of a day past the three-day grace costs half a point at five a day.
+        World.Net.m_netTime += 3.1 * 1200;
+        Assert.Equal(present + 1f, Bond(), 0.001f);
+    }
+
+    [Fact]
+    public void BondSpeedsUpWalkingAndAttacks()
+    {
+        Begin();
+        var tame = Companion(8f);
+        var wolf = tame.GetComponent<Humanoid>();
+        var animator = tame.GetComponent<Animator>();
+        CompanionBond.Gain(Data(tame), CompanionState.Read(Data(tame)), Me, 100f, Loyalty.Now);
+
+        World.Step(20);
+        Assert.Equal(wolf.m_speed * 1.1f, wolf.m_currentSpeed, 4);
+
+        wolf.StartAttack(null, false);
+        World.Step();
+        Assert.Equal(1.05f, animator.speed, 4);
+        World.Step(60);
+        Assert.Equal(1f, animator.speed);
+    }
+
+    [Fact]
+    public void BondSlotEvictionKeepsPartners()
+    {
+        Begin();
+        var data = Data(Tame());
+        var now = Loyalty.Now;
+        for (long player = 1; player <= CompanionBond.Capacity; player++)
+            CompanionBond.Gain(data, new CompanionState { Owner = player }, player, 10f, now - 100 + player);
+
+        // Player 1 holds the oldest slot but borrows the creature now, so player 2 gives up its slot.
+        CompanionBond.Gain(data, new CompanionState { Owner = 99, Borrower = 1 }, 99, 10f, now);
+
+        Assert.Equal(10f, CompanionBond.Value(data, 1));
+        Assert.Equal(0f, CompanionBond.Value(data, 2));
+        Assert.Equal(10f, CompanionBond.Value(data, 99));
+    }
+
+    [Fact]
+    public void TamedNecksEatFishHealPerMealAndRegeneratePerDay()
+    {
+        Begin();
+        var tame = Tame("BMP_NeckFriendly");
+        var neck = tame.GetComponent<Character>();
+        Assert.Contains(tame.GetComponent<MonsterAI>().m_consumeItems, food => food.name == "FishRaw");
+        Assert.Equal(300f, tame.m_fedDuration);
+
+        neck.SetHealth(10f);
+        tame.OnConsumedItem(World.Spawn("FishRaw", new Vector3(3f, 0f, 1f)).GetComponent<ItemDrop>());
+        Assert.Equal(10f + neck.GetMaxHealth() * 0.25f, neck.GetHealth(), 3);
+
+        World.Step(20);
+        var fed = neck.GetHealth();
+        tame.GetComponent<MonsterAI>().m_regenTimer = 0f;
+        World.Step(1, 10f);
+        // 50% a day: ten seconds of a 1200 s day.
+        Assert.Equal(fed + neck.GetMaxHealth() * 0.5f * 10f / 1200f, neck.GetHealth(), 3);
+    }
+
+    [Fact]
+    public void BloodMagicShortensTheNeckTotemCooldown()
+    {
+        Begin();
+        World.Player.RaiseSkill(Skills.SkillType.BloodMagic, 1275f);
+        var cooldown = ScriptableObject.CreateInstance<StatusEffect>();
+        cooldown.name = "necktotem_cooldown";
+        cooldown.m_ttl = 600f;
+
+        Assert.Equal(50f, World.Player.GetSkills().GetSkillLevel(Skills.SkillType.BloodMagic));
+        Assert.Equal(450f, World.Player.GetSEMan().AddStatusEffect(cooldown, true, 0, 0f, 0).m_ttl);
+    }
+
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public void FollowerBodiesStaySolidOnOtherPeers(bool keep)
+    {
+        Begin("General/KeepFollowerCollision=" + keep.ToString().ToLowerInvariant());
+        var tame = Tame();
+        World.AddPeer(3, "Astrid", 200, new Vector3(0f, 0f, 30f));
+        Data(tame).SetOwner(3);
+        var body = tame.GetComponent<CapsuleCollider>();
+        body.isTrigger = true;
+
+        World.Step();
+
+        Assert.Equal(keep, body.enabled);
+        Assert.Equal(LayerMask.NameToLayer(keep ? "character" : "character_ghost"), body.gameObject.layer);
+        Assert.Equal(!keep, body.isTrigger);
     }
 }
