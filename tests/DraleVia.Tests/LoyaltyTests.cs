@@ -14,9 +14,10 @@ public sealed class LoyaltyTests : WorldTest
     private static float Trust(Component c) => Data(c).GetFloat("DraleVia.Loyalty", -1f);
     private string Said => World.Hud.m_messages.LastOrDefault();
 
-    /// <summary>Starts the plug-in with the given Section/Key=Value settings on a running clock.</summary>
+    /// <summary>Starts the plug-in with the given Section/Key=Value settings, seeded rolls and a running clock.</summary>
     private void Begin(params string[] settings)
     {
+        UnityEngine.Random.InitState(1);
         foreach (var setting in settings)
         {
             var parts = setting.Split('/', '=');
@@ -75,7 +76,7 @@ public sealed class LoyaltyTests : WorldTest
 
         tame.Interact(World.Player, false, false);
         Assert.Equal(before + 0.4f, Trust(tame), 3);
-        Assert.Equal("Wolf " + CompanionMood.Text(tame.GetComponent<Character>(), Data(tame)) + ".", Said);
+        Assert.Equal("Wolf is unsure of you.", Said);
 
         World.Step(60);
         tame.Interact(World.Player, false, false);
@@ -218,11 +219,11 @@ public sealed class LoyaltyTests : WorldTest
         World.Step();
         var at = tame.transform.position;
         World.Step(25);
-        Assert.Equal(at.x, tame.transform.position.x, 4);
+        Assert.Equal(at, tame.transform.position);
 
         Mood(tame, CreatureMood.Distracted);
         World.Step(25);
-        Assert.Equal(CompanionMood.Destination(Data(tame), Vector3.zero).x, ai.m_destination.x, 4);
+        Assert.Equal(CompanionMood.Destination(Data(tame), Vector3.zero), ai.m_destination);
 
         var greyling = World.Spawn("Greyling", tame.transform.position + new Vector3(2f, 0f, 0f)).GetComponent<Character>();
         Mood(tame, CreatureMood.Scared, greyling);
@@ -252,6 +253,7 @@ public sealed class LoyaltyTests : WorldTest
 
     [Theory]
     [InlineData("EnvironmentOnly", "rock", true)]
+    [InlineData("EnvironmentOnly", "ore", true)]
     [InlineData("EnvironmentOnly", "wall", false)]
     [InlineData("CraftingStations", "station", true)]
     [InlineData("CraftingStations", "wall", false)]
@@ -263,11 +265,12 @@ public sealed class LoyaltyTests : WorldTest
         prefab.AddComponent<ZNetView>();
         prefab.AddComponent<BoxCollider>();
         if (kind == "rock") prefab.AddComponent<Destructible>();
+        else if (kind == "ore") prefab.AddComponent<MineRock5>();
         else { prefab.AddComponent<Piece>(); prefab.AddComponent<WearNTear>(); }
         if (kind == "station") prefab.AddComponent<CraftingStation>();
         World.Scene.m_prefabs.Add(prefab);
         var prop = World.Spawn(kind, new Vector3(3f, 0f, 5f));
-        if (kind != "rock") prop.GetComponent<Piece>().SetCreator(Me);
+        prop.GetComponent<Piece>()?.SetCreator(Me);
         var tame = Companion();
 
         Mood(tame, CreatureMood.Destructive);
@@ -415,16 +418,22 @@ public sealed class LoyaltyTests : WorldTest
     public void FollowerBodiesStaySolidOnOtherPeers(bool keep)
     {
         Begin("General/KeepFollowerCollision=" + keep.ToString().ToLowerInvariant());
-        var tame = Tame();
         World.AddPeer(3, "Astrid", 200, new Vector3(0f, 0f, 30f));
-        Data(tame).SetOwner(3);
-        var body = tame.GetComponent<CapsuleCollider>();
-        body.isTrigger = true;
+        var riding = Tame();
+        var loose = Tame("Wolf", 6f);
+        // Repair leaves attached bodies alone, so only the owner filter keeps this one solid.
+        riding.GetComponent<Character>().m_attached = true;
+        loose.GetComponent<CapsuleCollider>().isTrigger = true;
+        Data(riding).SetOwner(3);
+        Data(loose).SetOwner(3);
 
         World.Step();
 
-        Assert.Equal(keep, body.enabled);
-        Assert.Equal(LayerMask.NameToLayer(keep ? "character" : "character_ghost"), body.gameObject.layer);
-        Assert.Equal(!keep, body.isTrigger);
+        foreach (var body in new[] { riding, loose }.Select(tame => tame.GetComponent<CapsuleCollider>()))
+        {
+            Assert.Equal(keep, body.enabled);
+            Assert.Equal(LayerMask.NameToLayer(keep ? "character" : "character_ghost"), body.gameObject.layer);
+        }
+        Assert.Equal(!keep, loose.GetComponent<CapsuleCollider>().isTrigger);
     }
 }
