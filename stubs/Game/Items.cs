@@ -406,4 +406,10 @@ public sealed class PrivateArea : MonoBehaviour
     }
 }
 
-public sealed class InventoryGui : MonoBehaviour { }
+/// <summary>The game's inventory window; mods open their containers beside it.</summary>
+public sealed class InventoryGui : MonoBehaviour
+{
+    public static InventoryGui instance;
+    private void Awake() => instance = this;
+    private void OnDestroy() { if (instance == this) instance = null; }
+}
