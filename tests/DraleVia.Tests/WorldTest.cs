@@ -33,6 +33,8 @@ public abstract class WorldTest : IDisposable
         BepInEx.Logging.Logger.Written -= Record;
         TamedProgression.HealthSupported = true;
         Reset(typeof(ZephyrHealthBridge), "<Safe>k__BackingField", true);
+        foreach (var field in new[] { "healthFactor", "supports", "configReady", "writeNative" })
+            Reset(typeof(ZephyrHealthBridge), field, null);
         foreach (var field in new[] { "balrondPresent", "balrondEnabled", "balrondLevel", "standalone" })
             Reset(typeof(TamingExperience), field, null);
     }
