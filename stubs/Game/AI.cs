@@ -375,7 +375,7 @@ public sealed class Tameable : MonoBehaviour, Interactable
         if (m_nview.IsValid() && m_nview.IsOwner()) m_nview.Destroy();
     }
 
-    /// <summary>Finds the saved follow player again; a summon whose player stays away unsummons.</summary>
+    /// <summary>Commands the saved follow player again; a summon whose player stays away unsummons.</summary>
     public void UpdateSavedFollowTarget()
     {
         if (m_monsterAI.GetFollowTarget() != null || !m_nview.IsOwner()) return;
@@ -384,7 +384,7 @@ public sealed class Tameable : MonoBehaviour, Interactable
         foreach (var player in Player.GetAllPlayers())
             if (player && player.GetPlayerName() == name)
             {
-                m_monsterAI.SetFollowTarget(player.gameObject);
+                Command(player, false);
                 m_unsummonTime = 0f;
                 return;
             }

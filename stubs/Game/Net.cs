@@ -329,10 +329,12 @@ public sealed class ZNetView : MonoBehaviour
     public const long Everybody = 0L;
     public bool m_persistent;
     private ZDO m_zdo;
-    private readonly Dictionary<int, Delegate> m_functions = new Dictionary<int, Delegate>();
+    private Dictionary<int, Delegate> m_functions = new Dictionary<int, Delegate>();
 
     private void Awake()
     {
+        // Each instance has its own RPC table; a clone would otherwise share its prefab's.
+        m_functions = new Dictionary<int, Delegate>();
         if (ZDOMan.instance == null) return;
         var prefab = gameObject.name.Replace("(Clone)", "").Trim();
         m_zdo = ZDOMan.instance.CreateNewZDO(transform.position, prefab.GetStableHashCode());
