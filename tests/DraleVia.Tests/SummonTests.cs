@@ -171,6 +171,7 @@ public sealed class SummonTests : WorldTest
         Data(tame).Set("DraleVia.Loyalty", 0f);
         World.Step(21, 0.5f);
         Assert.True(Loyalty.RogueSummon(Data(tame)));
+        Assert.False(Followed(tame));
 
         Example.World.Tame(tame.gameObject);
         Assert.False(tame.m_character.IsTamed());
