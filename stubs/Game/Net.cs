@@ -341,12 +341,10 @@ public sealed class ZNetView : MonoBehaviour
     /// <summary>Data that arrived from another peer: the next view to wake takes it instead of new data.</summary>
     public static ZDO m_initZDO;
     private ZDO m_zdo;
-    private Dictionary<int, Delegate> m_functions = new Dictionary<int, Delegate>();
+    private readonly Dictionary<int, Delegate> m_functions = new Dictionary<int, Delegate>();
 
     private void Awake()
     {
-        // Each instance has its own RPC table; a clone would otherwise share its prefab's.
-        m_functions = new Dictionary<int, Delegate>();
         if (ZDOMan.instance == null) return;
         var prefab = gameObject.name.Replace("(Clone)", "").Trim();
         m_zdo = m_initZDO ?? ZDOMan.instance.CreateNewZDO(transform.position, prefab.GetStableHashCode());

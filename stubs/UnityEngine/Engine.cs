@@ -105,6 +105,26 @@ namespace UnityEngine
             catch (TargetInvocationException exception) { ExceptionDispatchInfo.Capture(exception.InnerException).Throw(); }
         }
 
+        /// <summary>
+        /// A new component that gets what Unity serialises: public fields and properties, with
+        /// lists and arrays copied. Dictionaries, delegates and private state start fresh.
+        /// </summary>
+        private static Component Serialize(Component original)
+        {
+            var copy = (Component)Activator.CreateInstance(original.GetType(), true);
+            for (var type = original.GetType(); type != typeof(Component); type = type.BaseType)
+                foreach (var field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                {
+                    if (!field.IsPublic && !field.Name.StartsWith("<") || field.IsInitOnly) continue;
+                    var value = field.GetValue(original);
+                    if (value is Delegate || value is IDictionary) continue;
+                    if (value is Array array) value = array.Clone();
+                    else if (value is IList list) value = Activator.CreateInstance(value.GetType(), list);
+                    field.SetValue(copy, value);
+                }
+            return copy;
+        }
+
         internal static GameObject Clone(GameObject original, string name, bool live, Vector3? position)
         {
             var clone = new GameObject(name, false) { layer = original.layer };
@@ -115,10 +135,9 @@ namespace UnityEngine
             var map = new Dictionary<Object, Object> { [original] = clone, [original.transform] = clone.transform };
             foreach (var component in original.components.Skip(1))
             {
-                var copy = (Component)component.Copy();
+                var copy = Serialize(component);
                 copy.gameObject = clone;
                 copy.name = name;
-                if (copy is MonoBehaviour behaviour) behaviour.coroutines.Clear();
                 map[component] = copy;
                 clone.components.Add(copy);
             }
