@@ -114,6 +114,17 @@ public sealed class ProgressionTests : WorldTest
         Assert.Equal(11f, Xp(TamingSkill));
     }
 
+    [Theory]
+    [InlineData(false, "true")]
+    [InlineData(true, "false")]
+    public void StandaloneTamingNeedsJotunnAndItsSetting(bool jotunn, string enabled)
+    {
+        if (jotunn) World.Load<Jotunn.Main>();
+        World.Set("Tamed Creature Progression", "EnableStandaloneTaming", enabled);
+        World.Start();
+        Assert.Equal(0, (int)TamingSkill);
+    }
+
     private ItemDrop DropMeat(int amount)
     {
         var inventory = World.Player.GetInventory();
@@ -185,17 +196,22 @@ public sealed class ProgressionTests : WorldTest
     }
 
     [Fact]
-    public void DescribeBreaksDownTheOwnersBonuses()
+    public void DescribeBreaksDownTheBonusesForTheOwner()
     {
         World.Load<Jotunn.Main>();
-        World.Set("Loyalty", "Enabled", "false");
         World.Start();
         World.Player.RaiseSkill(TamingSkill, 1275f);
+        World.Player.RaiseSkill(LeadershipSkill, 6f);
         var wolf = Tamed("Wolf", 3f, Me);
+        var data = Zdo(wolf);
+        data.Set("DraleVia.Loyalty", 50f);
+        CompanionBond.Gain(data, CompanionState.Read(data), Me, 40f, Loyalty.Now);
         World.Step(150);
-        Assert.Equal("Naturally tamed\nBase max HP 80 + 60 Dordetor\nOwner Taming 50 (Dordetor) · Leadership 0" +
-            "\nDomestication  +50% HP · +20% attack\nTaming  +25% HP · +12.5% attack\nTotal bonus  +75% HP · +32.5% attack",
-            TamedProgression.Describe(wolf, Zdo(wolf), Me));
+        Assert.Equal("Naturally tamed\nBase max HP 80 + 96 Dordetor\nOwner Taming 50 (Dordetor) · Leadership 3" +
+            "\nDomestication  +50% HP · +20% attack\nTaming  +25% HP · +12.5% attack" +
+            "\nTrust bonus  +25% HP · +12.5% attack · +5% move speed · +5% attack speed" +
+            "\nBond bonus  +20% HP · +10% attack · +4% move speed · +2% attack speed\nTotal bonus  +120% HP · +55% attack",
+            TamedProgression.Describe(wolf, data, Me));
     }
 
     [Theory]
