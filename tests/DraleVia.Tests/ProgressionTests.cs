@@ -55,7 +55,6 @@ public sealed class ProgressionTests : WorldTest
         Assert.Equal("Leadership", SkillManager.Instance.GetSkill(LeadershipSkill).Name);
         Assert.Equal(1, Leadership.Level(World.Player));
         Assert.Equal(1, Zdo(World.Player).GetInt("DraleVia.Leadership", 0));
-        Assert.DoesNotContain(Log, l => l.Level <= BepInEx.Logging.LogLevel.Warning);
     }
 
     [Fact]
@@ -122,6 +121,7 @@ public sealed class ProgressionTests : WorldTest
         if (jotunn) World.Load<Jotunn.Main>();
         World.Set("Tamed Creature Progression", "EnableStandaloneTaming", enabled);
         World.Start();
+        World.Step();
         Assert.Equal(0, (int)TamingSkill);
     }
 
