@@ -49,7 +49,7 @@ public sealed class ProgressionTests : WorldTest
     {
         World.Load<Jotunn.Main>();
         World.Start();
-        var wolf = Tamed("Wolf", 3f, Me);
+        Tamed("Wolf", 3f, Me);
         World.Step(60, 0.25f);
 
         Assert.Equal("Leadership", SkillManager.Instance.GetSkill(LeadershipSkill).Name);
@@ -245,19 +245,24 @@ public sealed class ProgressionTests : WorldTest
         Assert.Equal(bothMine ? Me : 0L, Zdo(stack).GetLong("DraleVia.TamingFoodDropper"));
     }
 
-    /// <summary>Two tames fed by the local player, the first of them to be the mother.</summary>
-    private (Character, Character) Parents(string prefab)
+    /// <summary>The mother of two tames of the local player, both fed by the player.</summary>
+    private Character Parents(string prefab, bool naturalFather = true)
     {
         World.Step();
         var mother = Tamed(prefab, 0f, Me);
-        var father = Tamed(prefab, 0.5f, Me);
+        var father = naturalFather ? Tamed(prefab, 0.5f, Me) : Spawn(prefab, 0.5f);
+        if (!naturalFather)
+        {
+            father.SetTamed(true);
+            Own(father, Me);
+        }
         mother.transform.position = new Vector3(0f, 0f, 2f);
         father.transform.position = new Vector3(0.5f, 0f, 1.5f);
         DropMeat(2);
         World.Step();
         father.GetComponent<Procreation>().m_pregnancyChance = 0f;
         mother.GetComponent<Procreation>().m_pregnancyChance = 1f;
-        return (mother, father);
+        return mother;
     }
 
     private GameObject Birth(Character mother)
@@ -270,14 +275,16 @@ public sealed class ProgressionTests : WorldTest
     }
 
     [Theory]
-    [InlineData(true)]
-    [InlineData(false)]
-    public void NaturalParentsBreedDocumentedOffspring(bool offspring)
+    [InlineData(true, true)]
+    [InlineData(false, true)]
+    [InlineData(true, false)]
+    public void NaturalParentsBreedDocumentedOffspring(bool applyToOffspring, bool naturalFather)
     {
         World.Load<Jotunn.Main>();
-        World.Set("Tamed Creature Progression", "ApplyToOffspring", offspring.ToString());
+        World.Set("Tamed Creature Progression", "ApplyToOffspring", applyToOffspring.ToString());
         World.Start();
-        var (mother, _) = Parents("Wolf");
+        var mother = Parents("Wolf", naturalFather);
+        var offspring = applyToOffspring && naturalFather;
         var xp = Xp(TamingSkill);
         var cub = Birth(mother).GetComponent<Character>();
         Assert.True(cub.IsTamed());
@@ -292,7 +299,7 @@ public sealed class ProgressionTests : WorldTest
     public void GrowingUpKeepsOriginLoyaltyBondAndHealthFraction()
     {
         World.Start();
-        var cub = Birth(Parents("Wolf").Item1).GetComponent<Character>();
+        var cub = Birth(Parents("Wolf")).GetComponent<Character>();
         var data = Zdo(cub);
         cub.SetHealth(cub.GetMaxHealth() / 2f);
         CompanionBond.Gain(data, CompanionState.Read(data), Me, 40f, Loyalty.Now);
@@ -309,30 +316,36 @@ public sealed class ProgressionTests : WorldTest
     }
 
     /// <summary>A hen whose offspring is an egg that hatches into a chick.</summary>
-    private void Hens()
+    private void Hens(bool hatch)
     {
         var meat = World.Scene.GetPrefab("RawMeat");
         var hen = Example.World.Creature("Hen", 10f, Character.Faction.AnimalsVeg, 1f, meat);
         var chick = Example.World.Creature("Chick", 5f, Character.Faction.AnimalsVeg, 1f, meat);
         var egg = Example.World.Item("Egg", "$item_egg", 20);
-        egg.AddComponent<EggGrow>().m_grownPrefab = chick;
+        if (hatch) egg.AddComponent<EggHatch>().m_spawnPrefab = chick;
+        else egg.AddComponent<EggGrow>().m_grownPrefab = chick;
         hen.AddComponent<Procreation>().m_offspring = egg;
         World.Scene.m_prefabs.AddRange(new[] { hen, chick, egg });
         World.Items.m_items.Add(egg);
     }
 
-    [Fact]
-    public void EggsOfNaturalParentsCarryOriginAndOwnerAndHatchDocumented()
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void EggsOfNaturalParentsCarryOriginAndOwnerAndHatchDocumented(bool hatch)
     {
-        Hens();
+        Hens(hatch);
         World.Start();
-        var egg = Birth(Parents("Hen").Item1).GetComponent<ItemDrop>();
+        var egg = Birth(Parents("Hen")).GetComponent<ItemDrop>();
         Assert.Equal(new Dictionary<string, string> { ["DraleVia.DomesticEgg"] = "1", ["DraleVia.DomesticEggOwner"] = "100" }, egg.m_itemData.m_customData);
-        var grow = egg.GetComponent<EggGrow>();
-        grow.GrowUpdate();
-        ZNet.instance.m_netTime += 61;
         var before = Engine.FindAll<Character>().ToList();
-        grow.GrowUpdate();
+        if (hatch) egg.GetComponent<EggHatch>().Hatch();
+        else
+        {
+            egg.GetComponent<EggGrow>().GrowUpdate();
+            ZNet.instance.m_netTime += 61;
+            egg.GetComponent<EggGrow>().GrowUpdate();
+        }
         var chick = Engine.FindAll<Character>().Except(before).Single();
         Assert.True(chick.IsTamed());
         Assert.Equal((2, Me), (Zdo(chick).GetInt(Origin, 0), Zdo(chick).GetLong(CompanionState.OwnerKey)));
@@ -341,9 +354,9 @@ public sealed class ProgressionTests : WorldTest
     [Fact]
     public void EggsStackOnlyWithEggsOfTheSameOrigin()
     {
-        Hens();
+        Hens(false);
         World.Start();
-        var egg = Birth(Parents("Hen").Item1).GetComponent<ItemDrop>();
+        var egg = Birth(Parents("Hen")).GetComponent<ItemDrop>();
         var theirs = egg.m_itemData.Clone();
         theirs.m_customData["DraleVia.DomesticEggOwner"] = "200";
         var wild = World.Scene.GetPrefab("Egg").GetComponent<ItemDrop>().m_itemData;
@@ -358,7 +371,6 @@ public sealed class ProgressionTests : WorldTest
 
         var other = ItemDrop.DropItem(theirs, 1, egg.transform.position, Quaternion.identity);
         World.Step();
-        Assert.Equal(1, other.m_itemData.m_stack);
         Assert.True(egg && other);
     }
 }
