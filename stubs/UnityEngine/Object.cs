@@ -78,6 +78,11 @@ namespace UnityEngine
         internal Object Copy() => (Object)MemberwiseClone();
     }
 
+    public sealed class MissingReferenceException : Exception
+    {
+        public MissingReferenceException(string message) : base(message) { }
+    }
+
     /// <summary>Runs scripts in this order; lower runs first.</summary>
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class DefaultExecutionOrder : Attribute
@@ -91,8 +96,9 @@ namespace UnityEngine
         public GameObject gameObject { get; internal set; }
         public Transform transform => gameObject.transform;
         internal override bool Alive => !destroyed && gameObject is not null && gameObject.Alive;
-        public T GetComponent<T>() => gameObject.GetComponent<T>();
-        public T GetComponentInParent<T>() => gameObject.GetComponentInParent<T>();
+        public T GetComponent<T>() => Alive ? gameObject.GetComponent<T>() : throw Missing();
+        public T GetComponentInParent<T>() => Alive ? gameObject.GetComponentInParent<T>() : throw Missing();
+        private Exception Missing() => new MissingReferenceException("The object of type " + GetType().Name + " has been destroyed but you are still trying to access it.");
     }
 
     public class Behaviour : Component
@@ -147,6 +153,7 @@ namespace UnityEngine
 
         public T GetComponent<T>()
         {
+            if (destroyed) throw new MissingReferenceException("The object of type GameObject has been destroyed but you are still trying to access it.");
             foreach (var component in components)
                 if (component is T found && component.Alive) return found;
             return default;

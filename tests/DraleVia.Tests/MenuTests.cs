@@ -188,6 +188,7 @@ public sealed class MenuTests : WorldTest
         World.Step();
 
         Assert.False(CompanionMenu.IsOpen);
+        Assert.True(Plugin.Active);
     }
 
     [Theory]
