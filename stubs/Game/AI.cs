@@ -260,7 +260,7 @@ public sealed class Tameable : MonoBehaviour, Interactable
         if (GetRemainingTime() <= 0f) Tame();
     }
 
-    private static long Now => (long)((ZNet.instance ? ZNet.instance.GetTimeSeconds() : 0.0) * TimeSpan.TicksPerSecond);
+    private static long Now => ZNet.instance ? ZNet.instance.GetTime().Ticks : 0L;
     private float GetRemainingTime() => m_nview.GetZDO().GetFloat(ZDOVars.s_tameTimeLeft, m_tamingTime);
 
     public void DecreaseRemainingTime(float time) =>
@@ -493,7 +493,7 @@ public sealed class Procreation : MonoBehaviour
         Procreate();
     }
 
-    private static long Now => (long)(ZNet.instance.GetTimeSeconds() * TimeSpan.TicksPerSecond);
+    private static long Now => ZNet.instance.GetTime().Ticks;
     private bool IsPregnant() => m_nview.GetZDO().GetLong(ZDOVars.s_pregnant) != 0L;
     public bool ReadyForProcreation() => m_character.IsTamed() && !IsPregnant() && !m_tameable.IsHungry();
     public void MakePregnant() => m_nview.GetZDO().Set(ZDOVars.s_pregnant, Now);
@@ -604,7 +604,7 @@ public sealed class Growup : MonoBehaviour
         m_nview = GetComponent<ZNetView>();
         m_character = GetComponent<Character>();
         if (m_nview.IsValid() && m_nview.IsOwner() && m_nview.GetZDO().GetLong(ZDOVars.s_spawnTime) == 0L)
-            m_nview.GetZDO().Set(ZDOVars.s_spawnTime, (long)(ZNet.instance.GetTimeSeconds() * TimeSpan.TicksPerSecond));
+            m_nview.GetZDO().Set(ZDOVars.s_spawnTime, ZNet.instance.GetTime().Ticks);
     }
 
     private void Update()
@@ -619,7 +619,7 @@ public sealed class Growup : MonoBehaviour
     {
         if (!m_nview.IsValid() || !m_nview.IsOwner()) return;
         var born = m_nview.GetZDO().GetLong(ZDOVars.s_spawnTime);
-        if (ZNet.instance.GetTimeSeconds() - born / (double)TimeSpan.TicksPerSecond < m_growTime) return;
+        if ((ZNet.instance.GetTime() - new DateTime(born)).TotalSeconds < m_growTime) return;
         var grown = Instantiate(m_grownPrefab, transform.position, Quaternion.identity);
         var character = grown.GetComponent<Character>();
         if (character)

@@ -217,6 +217,8 @@ public sealed class ZNet : MonoBehaviour
     public bool IsServer() => m_isServer;
     public static long GetUID() => ZDOMan.GetSessionID();
     public double GetTimeSeconds() => m_netTime;
+    /// <summary>The world clock as a date; its ticks are how times are stored in object data.</summary>
+    public DateTime GetTime() => new DateTime((long)(m_netTime * TimeSpan.TicksPerSecond));
     public List<ZNetPeer> GetPeers() => m_peers;
     public ZNetPeer GetPeer(long uid) => m_peers.FirstOrDefault(peer => peer.m_uid == uid);
     /// <summary>A client's only connection is to the server.</summary>
