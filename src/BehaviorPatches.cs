@@ -185,7 +185,7 @@ namespace DraleVia
             mode == CombatMode.Defensive ? RecordedThreat(data) : null;
 
         /// <summary>
-        /// Unmanaged creatures, and Normal Passive ones, keep vanilla targeting. Otherwise owns
+        /// Unmanaged creatures, and Normal Aggressive ones, keep vanilla targeting. Otherwise owns
         /// tells the postfix to overwrite the result, and a null target clears targets, which
         /// happens when awaiting a slot or hostile with a rider.
         /// </summary>
@@ -196,7 +196,7 @@ namespace DraleVia
             var awaiting = data.GetLong(CompanionState.AwaitingSlotKey) == 1L;
             var mood = CompanionMood.Current(data);
             var combat = (CombatMode)data.GetLong(CompanionState.CombatKey);
-            if (!awaiting && mood == CreatureMood.Normal && combat == CombatMode.Passive) return true;
+            if (!awaiting && mood == CreatureMood.Normal && combat == CombatMode.Aggressive) return true;
             __state.owns = true;
             if (awaiting) return false;
             if (mood == CreatureMood.Normal)
@@ -252,7 +252,7 @@ namespace DraleVia
             if (mood == CreatureMood.Normal)
             {
                 var mode = (CombatMode)data.GetLong(CompanionState.CombatKey);
-                if (mode == CombatMode.Passive) return true;
+                if (mode == CombatMode.Aggressive) return true;
                 if (__0 && __0 == RetaliationTarget(__instance, mode, data)) return true;
             }
             else if (MoodRules.IsHostile(mood) && CompanionMood.IsVictim(data, __0) &&

@@ -181,7 +181,8 @@ public sealed class SummonTests : WorldTest
     }
 
     [Theory]
-    [InlineData("Passive", "", true)]
+    [InlineData("Aggressive", "", true)]
+    [InlineData("Passive", "self", false)]
     [InlineData("Defensive", "", false)]
     [InlineData("Defensive", "self", true)]
     [InlineData("Guard", "", false)]
@@ -207,7 +208,7 @@ public sealed class SummonTests : WorldTest
         Cast(1);
         World.Step(2);
         var tame = Skeletons.Single();
-        Data(tame).Set(CompanionState.CombatKey, (long)CombatMode.Passive);
+        Data(tame).Set(CompanionState.CombatKey, (long)CombatMode.Aggressive);
         tame.transform.position = new Vector3(2f, 0f, 0f);
         var greyling = Greyling(new Vector3(3f, 0f, 0f));
         World.Step(15);
