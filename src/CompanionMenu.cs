@@ -17,7 +17,7 @@ internal static class CompanionMenu
     private static Tameable target;
     private static string distanceText = "";
     private static ZDOID monument = ZDOID.None;
-    private static int monumentBalance;
+    private static int monumentBalance, escapeFrame = -1;
     private static List<RecallNetwork.Entry> monumentEntries = new();
     private static readonly HashSet<ZDOID> selected = new();
     private static GUIStyle windowStyle;
@@ -28,7 +28,8 @@ internal static class CompanionMenu
     internal static bool IsOpen => open;
     /// <summary>True while the roster line is on screen, so clients ask the host for the counts.</summary>
     internal static bool ShowsSlots { get; private set; }
-    internal static bool BlockInput => open;
+    /// <summary>Also true for the rest of the frame in which Escape closed the window, so the game's menu does not open too.</summary>
+    internal static bool BlockInput => open || escapeFrame == Time.frameCount;
     internal static bool BlocksMouseButtons => open;
     internal static bool BlocksMovement => open;
 
@@ -119,7 +120,7 @@ internal static class CompanionMenu
     {
         var player = Player.m_localPlayer;
         if (!player || player.IsDead()) { Close(); return; }
-        if (open && Input.GetKeyDown(KeyCode.Escape)) { Close(); return; }
+        if (open && Input.GetKeyDown(KeyCode.Escape)) { Close(); escapeFrame = Time.frameCount; return; }
         // The window on a creature closes once the creature is gone, dead or out of range.
         if (open && onCreature && (!target || !target.GetComponent<Character>() || target.GetComponent<Character>().IsDead() ||
             Vector3.Distance(target.transform.position, player.transform.position) > CompanionNetwork.CommandRange)) Close();
@@ -258,7 +259,7 @@ internal static class CompanionMenu
         {
             if (float.TryParse(distanceText, NumberStyles.Float, CultureInfo.InvariantCulture, out var metres))
                 Send(Command.SetDistance, Mathf.RoundToInt(metres * 100f));
-            else Status = "Enter the follow distance in metres.";
+            else Status = "Enter the follow distance in meters.";
         }
         if (GUILayout.Button("Default")) Send(Command.SetDistance);
         GUILayout.EndHorizontal();

@@ -12,11 +12,6 @@ namespace DraleVia;
 /// A berry and a few skill levels are not a character build. Natural tames that survive acquire high-magnitude,
 /// unique bonuses as owner skills and raise bond steadily. This added progression can be disabled.
 /// </summary>
-/// <summary>
-/// How a creature came to be domestic; stored as an int on its data.
-/// </summary>
-enum DomesticOrigin { Unknown, Tamed, Offspring }
-
 static class TamedProgression
 {
     /// <summary>
@@ -824,3 +819,8 @@ static class TamedProgression
         if (peersReady) warnedAboutPeers = false;
     }
 }
+
+/// <summary>
+/// How a creature came to be domestic; stored as an int on its data.
+/// </summary>
+enum DomesticOrigin { Unknown, Tamed, Offspring }

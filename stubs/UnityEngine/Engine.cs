@@ -165,9 +165,11 @@ namespace UnityEngine
         public static float realtimeSinceStartup { get; private set; }
         public static float deltaTime { get; private set; }
         public static float fixedDeltaTime { get; set; } = 0.02f;
+        public static int frameCount { get; private set; }
 
         internal static void Advance(float delta)
         {
+            frameCount++;
             deltaTime = delta;
             fixedDeltaTime = delta;
             time += delta;

@@ -116,6 +116,13 @@ public sealed class MenuTests : WorldTest
         Press(KeyCode.Escape);
         Assert.False(CompanionMenu.IsOpen || Menu.instance.IsVisible());
         Assert.True(World.Player.TakeInput() && controller.TakeInput(false));
+
+        // The game's menu object, created after the plug-in's, updates after it in the same frame.
+        Object.Destroy(Menu.instance);
+        new GameObject("_Menu").AddComponent<Menu>();
+        Press(KeyCode.I);
+        Press(KeyCode.Escape);
+        Assert.False(CompanionMenu.IsOpen || Menu.instance.IsVisible());
     }
 
     [Fact]
