@@ -166,7 +166,8 @@ namespace DraleVia
 
         /// <summary>
         /// Guard defends the owner, falling back to the controller: it uses the owner's recorded
-        /// threat, but only while that player is alive and within CommandRange.
+        /// threat, but only while that player is alive and within CommandRange, and never when the
+        /// threat is the guard itself.
         /// </summary>
         private static Character GuardTarget(MonsterAI ai, ZDO data)
         {
@@ -177,7 +178,8 @@ namespace DraleVia
             if (!player || player.IsDead() || Vector3.Distance(
                     player.transform.position, ai.transform.position) > CompanionNetwork.CommandRange)
                 return null;
-            return RecordedThreat(GameAccess.Data(player));
+            var threat = RecordedThreat(GameAccess.Data(player));
+            return threat && threat.gameObject != ai.gameObject ? threat : null;
         }
 
         private static Character RetaliationTarget(MonsterAI ai, CombatMode mode, ZDO data) =>

@@ -188,6 +188,7 @@ public sealed class SummonTests : WorldTest
     [InlineData("Guard", "", false)]
     [InlineData("Guard", "owner", true)]
     [InlineData("Guard", "far owner", false)]
+    [InlineData("Guard", "owner by itself", false)]
     public void CombatModeChoosesWhatTheSummonAttacks(string mode, string hurt, bool attacks)
     {
         var tame = Summoned(5, 1, 1).Single();
@@ -195,10 +196,11 @@ public sealed class SummonTests : WorldTest
         CompanionNetwork.Request(tame, System.Enum.Parse<Command>(mode));
         var greyling = Greyling(new Vector3(3f, 0f, 0f));
         if (hurt == "self") Hit(tame.m_character, greyling);
-        if (hurt.EndsWith("owner")) Hit(World.Player, greyling);
+        if (hurt.Contains("owner")) Hit(World.Player, hurt == "owner by itself" ? tame.m_character : greyling);
         if (hurt == "far owner") World.Player.transform.position = new Vector3(-40f, 0f, 0f);
         World.Step(60);
         Assert.Equal(attacks, greyling.GetHealth() < greyling.GetMaxHealth());
+        Assert.Equal(hurt == "self", tame.m_character.GetHealth() < tame.m_character.GetMaxHealth());
     }
 
     [Fact]
