@@ -18,7 +18,7 @@ internal static class BackpackShortcutCompatibility
 	internal static void Install(Harmony harmony)
 	{
 		// Only this exact version is patched, since the transpiler expects its IL layout.
-		if (!Chainloader.PluginInfos.TryGetValue("vapok.mods.adventurebackpacks", out var plugin) || plugin.Metadata.Version.ToString() != "2.4.8")
+		if (!Chainloader.PluginInfos.TryGetValue(ProviderCompatibility.AdventureBackpacks, out var plugin) || plugin.Metadata.Version.ToString() != "2.4.8")
 			return;
 		try
 		{

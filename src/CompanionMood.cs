@@ -209,7 +209,7 @@ namespace DraleVia
         private static bool CanAttack(Character creature, Character target, CreatureMood mood)
         {
             if (!target || target == creature || target.IsDead() || target.GetZDOID() == ZDOID.None ||
-                (target.transform.position - creature.transform.position).sqrMagnitude > 16f * 16f) return false;
+                (target.transform.position - creature.transform.position).sqrMagnitude > VictimRange * VictimRange) return false;
             if (target.IsPlayer()) return true;
             var targetData = GameAccess.Data(target);
             if (GameAccess.Tamed(targetData))

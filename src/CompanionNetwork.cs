@@ -808,7 +808,7 @@ namespace DraleVia
             if (actor != current.Owner || GameAccess.SummonerId(data) != actor) return true;
 
             // A per-summon cast limit wins over the game's instance limit when both are present.
-            int castLimit = data.GetInt("DraleVia.StaffCastLimit", data.GetInt(ZDOVars.s_maxInstances));
+            int castLimit = data.GetInt(GameAccess.StaffCastLimitKey, data.GetInt(ZDOVars.s_maxInstances));
             if (request.StaffRejected || StaffCapacityFull(data.GetPrefab(), GameAccess.StaffSummonFamily(data), actor, name, castLimit, data))
             {
                 float now = Time.realtimeSinceStartup;

@@ -288,7 +288,7 @@ internal static class CreaturePatches {
     // Native FixedUpdate can continue after this command. Clearing the target keeps the
     // creature idle until the slot request has been answered.
     GameAccess.ApplyMovement(__instance, null, true, false);
-    data.Set("DraleVia.OriginalSummoner", id);
+    data.Set(GameAccess.OriginalSummonerKey, id);
     state.Write(data);
     GameAccess.RecordRuntimeTameable(__instance, data);
     CompanionNetwork.RequestSummonSlot(data);
@@ -319,7 +319,7 @@ internal static class CreaturePatches {
     if (!GameAccess.IsSummon(summon, data)) return characters;
     // Transformation is replacement without a duration cleanup. Retain every creature to avoid
     // double-removal and preserve the fail-closed behavior during partial propagation.
-    if (data.GetInt("DraleVia.StaffCastLimit", 0) > 0) return new List<Character>();
+    if (data.GetInt(GameAccess.StaffCastLimitKey, 0) > 0) return new List<Character>();
     var wrapper = summon.GetComponent<MonsterAI>().GetFollowTarget();
     if ((bool)wrapper && wrapper.GetComponent<Player>() is { } player) {
       var id = player.GetPlayerID();

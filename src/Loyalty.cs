@@ -517,7 +517,7 @@ namespace DraleVia
                     summoner = state.Owner != 0L
                         ? state.Owner
                         : OriginalSummoner(data)?.GetPlayerID() ?? 0L;
-                data.Set("DraleVia.OriginalSummoner", summoner);
+                data.Set(GameAccess.OriginalSummonerKey, summoner);
             }
             data.Set(ZDOVars.s_tameTimeLeft, tame.m_tamingTime);
             tame.m_startsTamed = false;

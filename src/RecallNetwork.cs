@@ -92,7 +92,7 @@ namespace DraleVia
             if (action == Request.Deposit) p.Write(amount);
             if (action == Request.Monument)
             {
-                if (selected == null || selected.Count == 0 || selected.Count > 32) return;
+                if (selected == null || selected.Count == 0 || selected.Count > RecallRules.MaxBatch) return;
                 p.Write(selected.Count); foreach (ZDOID id in selected) p.Write(id);
                 WriteGround(p, monumentObject.transform.position);
             }
@@ -162,7 +162,7 @@ namespace DraleVia
             else
             {
                 int count = packet.ReadInt();
-                if (count < 1 || count > 32) return "Choose 1–32 companions.";
+                if (count < 1 || count > RecallRules.MaxBatch) return "Choose 1–32 companions.";
                 selected = new HashSet<ZDOID>();
                 for (int i = 0; i < count; i++) selected.Add(packet.ReadZDOID());
             }
@@ -243,8 +243,8 @@ namespace DraleVia
             if (!paid && localPayment == null && player && player.GetPlayerID() == actor && !player.IsDead())
             {
                 var inventory = player.GetInventory();
-                if (cores > 0 && inventory.CountItems("$item_surtlingcore") >= cores)
-                { inventory.RemoveItem("$item_surtlingcore", cores); localPayment = new Payment { Id = id, Actor = actor, Cores = cores }; paid = true; }
+                if (cores > 0 && inventory.CountItems(RecallContent.CoreName) >= cores)
+                { inventory.RemoveItem(RecallContent.CoreName, cores); localPayment = new Payment { Id = id, Actor = actor, Cores = cores }; paid = true; }
                 else if (cores == 0 && RecallContent.IsStaff(player.GetCurrentWeapon()) && !player.IsTeleporting() && RecallContent.CooldownUntil(player) <= RecallContent.Now && player.GetHealth() > need && player.GetEitr() >= eitrNeed * Game.m_eitrRate)
                 { float oldEitr = player.GetEitr(); player.UseHealth(need); player.UseEitr(eitrNeed); localPayment = new Payment { Id = id, Actor = actor, Health = need, Eitr = oldEitr - player.GetEitr() }; paid = true; }
             }
@@ -376,7 +376,7 @@ namespace DraleVia
                     if (localPayment.Eitr > 0) player.AddEitr(localPayment.Eitr);
                     if (localPayment.Cores > 0)
                     {
-                        GameObject prefab = ObjectDB.instance.GetItemPrefab("SurtlingCore");
+                        GameObject prefab = ObjectDB.instance.GetItemPrefab(RecallContent.CoreItem);
                         if (prefab)
                         {
                             var inventory = player.GetInventory();
@@ -417,11 +417,11 @@ namespace DraleVia
         internal static void MonumentDestroyed(ZDOID id) { if (!Host || !banks.TryGetValue(id, out ZDOID bank)) return; banks.Remove(id); orphanedBanks.Add(bank); }
         private static void WriteGround(ZPackage packet, Vector3 origin)
         {
-            var points = new List<Vector3>(32); int mask = LayerMask.GetMask("terrain", "piece", "static_solid", "Default", "Default_small"), blocked = mask | LayerMask.GetMask("character", "character_net", "vehicle");
-            for (int ring = 1; ring <= 4 && points.Count < 32; ring++)
+            var points = new List<Vector3>(RecallRules.MaxBatch); int mask = LayerMask.GetMask("terrain", "piece", "static_solid", "Default", "Default_small"), blocked = mask | LayerMask.GetMask("character", "character_net", "vehicle");
+            for (int ring = 1; ring <= 4 && points.Count < RecallRules.MaxBatch; ring++)
             {
                 float radius = 3.5f * ring;
-                for (int i = 0; i < 6 * ring && points.Count < 32; i++)
+                for (int i = 0; i < 6 * ring && points.Count < RecallRules.MaxBatch; i++)
                 {
                     float angle = ((i + ring % 2 * .5f) * Mathf.PI * 2) / (6 + 6 * (ring - 1)); Vector3 from = origin + new Vector3(Mathf.Cos(angle) * radius, 1.8f, Mathf.Sin(angle) * radius);
                     if (!Physics.Raycast(from, Vector3.down, out RaycastHit hit, 3.6f, mask, QueryTriggerInteraction.Ignore) || hit.normal.y < .65f) continue;
@@ -433,11 +433,11 @@ namespace DraleVia
         }
         private static List<Vector3> ReadGround(ZPackage packet, Vector3 origin)
         {
-            int count = packet.ReadInt(); var points = new List<Vector3>(32); if (count < 0 || count > 32) return points;
+            int count = packet.ReadInt(); var points = new List<Vector3>(RecallRules.MaxBatch); if (count < 0 || count > RecallRules.MaxBatch) return points;
             for (int i = 0; i < count; i++)
             {
                 Vector3 point = packet.ReadVector3();
-                if ((point - origin).sqrMagnitude <= 16f * 16f && Mathf.Abs(point.y - origin.y) <= 3f && !points.Exists(other => (point - other).sqrMagnitude < 7.84f)) points.Add(point);
+                if ((point - origin).sqrMagnitude <= RecallRules.MaxArrivalRadius * RecallRules.MaxArrivalRadius && Mathf.Abs(point.y - origin.y) <= 3f && !points.Exists(other => (point - other).sqrMagnitude < 7.84f)) points.Add(point);
             }
             return points;
         }

@@ -105,8 +105,8 @@ internal static class StaffCastingPatches
         var data = view.GetZDO();
         // An existing summoner or saved follow target is never overwritten.
         if (!GameAccess.Eligible(__instance) || GameAccess.SummonerId(data) != 0 || GameAccess.SavedFollow(data).Length != 0) return;
-        data.Set("DraleVia.OriginalSummoner", activeCast.Caster.GetPlayerID());
-        data.Set("DraleVia.StaffCastLimit", activeCast.Limit);
+        data.Set(GameAccess.OriginalSummonerKey, activeCast.Caster.GetPlayerID());
+        data.Set(GameAccess.StaffCastLimitKey, activeCast.Limit);
     }
     private static void NeckCooldownPostfix(StatusEffect __0, Character ___m_character, StatusEffect __result)
     {
@@ -133,7 +133,7 @@ internal static class ZephyrHealthBridge
 
     internal static void Install(Harmony harmony)
     {
-        if (!BepInEx.Bootstrap.Chainloader.PluginInfos.TryGetValue("Zephyrfit.Taming", out var z)) return;
+        if (!BepInEx.Bootstrap.Chainloader.PluginInfos.TryGetValue(ProviderCompatibility.Zephyrfit, out var z)) return;
         // Safe stays false until every hook is in place, so any failure leaves the bonuses off.
         Safe = false;
         // Only this exact version is hooked.

@@ -69,7 +69,7 @@ internal static class TamingExperience {
       Plugin.Log.LogWarning("Player food attribution hooks were unavailable.");
     }
     if (Chainloader.PluginInfos.TryGetValue(
-            "balrond.astafaraios.BalrondExtraSkills",
+            Leadership.BalrondGuid,
             out var balrond)) {
       balrondPresent = true;
       var api = balrond.Instance?.GetType().Assembly.GetType(
