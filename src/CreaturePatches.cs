@@ -141,11 +141,11 @@ internal static class CreaturePatches {
   }
 
   // Loyalty and the native Taming% shortcut use the mass actually consumed before Valheim removes it.
-  private static void ConsumePrefix(Tameable __instance, ItemDrop __0, out (bool heal, (long reward, long forgiveness) before, long foodDropper) __state) =>
+  private static void ConsumePrefix(Tameable __instance, ItemDrop __0, out (bool heal, (long Feeder, long LastFeeding) before, long foodDropper) __state) =>
     __state = (NeckRecovery.WillHealFromMeal(__instance), TamingExperience.BeforeFeed(__instance, __0),
       Plugin.Active && __instance.IsHungry() ? TamingExperience.FoodDropper(__0) : 0L);
 
-  private static void ConsumePostfix(Tameable __instance, (bool heal, (long reward, long forgiveness) before, long foodDropper) __state) {
+  private static void ConsumePostfix(Tameable __instance, (bool heal, (long Feeder, long LastFeeding) before, long foodDropper) __state) {
     // EndMeal runs even when the plugin is inactive, closing the meal opened in the prefix.
     TamingExperience.EndMeal();
     if (!Plugin.Active) {

@@ -75,7 +75,7 @@ namespace DraleVia
         /// </summary>
         static void BeforeTamingXp(Skills __instance, Skills.SkillType __0, float __1, out int? __state)
         {
-            __state = null; if (!Plugin.Active || __0 != tamingSkill || !(__1 > 0) || !(CompanionNetwork.LeadershipTraining.Item2 > 0)) return;
+            __state = null; if (!Plugin.Active || __0 != tamingSkill || !(__1 > 0) || !(CompanionNetwork.LeadershipTraining.PerLevel > 0)) return;
             Player local = Player.m_localPlayer; if (local && (object)local.GetSkills() == __instance) __state = RawLevel(__instance, tamingSkill);
         }
         /// <summary>
@@ -85,7 +85,7 @@ namespace DraleVia
         static void AfterTamingXp(Skills __instance, int? __state)
         {
             if (!__state.HasValue) return; int levels = RawLevel(__instance, tamingSkill) - __state.Value;
-            float scale = CompanionNetwork.LeadershipTraining.Item2;
+            float scale = CompanionNetwork.LeadershipTraining.PerLevel;
             Player local = Player.m_localPlayer; if (levels > 0 && scale > 0 && local) local.RaiseSkill(skill, levels * scale);
         }
         internal static void Tick()
@@ -100,7 +100,7 @@ namespace DraleVia
             // Elapsed game time is capped at 3 seconds, so a long hitch cannot grant a burst. At 6
             // per minute with a 2-second gap, the player gains 0.2.
             float gain = Mathf.Clamp(now - lastSample, 0f, 3f); lastSample = now;
-            float ratePerMinute = CompanionNetwork.LeadershipTraining.Item1;
+            float ratePerMinute = CompanionNetwork.LeadershipTraining.PerMinute;
             if (!player.IsDead() && ratePerMinute > 0 && gain > 0 && HasNearbyFollower(player)) player.RaiseSkill(skill, ratePerMinute * gain / 60f);
             ZNetView view = GameAccess.View(player);
             // Only the owner writes the level to the shared ZDO, and only when it changes, so

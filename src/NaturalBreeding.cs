@@ -23,7 +23,7 @@ internal static class NaturalBreeding
         internal long Owner, Feeder;
         internal bool Growth;
         internal float Fraction;
-        internal (float Intensity, float Contentment, long ContentmentTime) Loyalty;
+        internal (float Loyalty, float Effectiveness, long Care) Loyalty;
         internal ZDO Source;
         internal Character Child;
     }
@@ -291,7 +291,7 @@ internal static class NaturalBreeding
         mother.Set(PregnancyKey, pregnancy);
     }
 
-    private static void BirthPrefix(Component __instance, out (Reproduction, Procreation) __state)
+    private static void BirthPrefix(Component __instance, out (Reproduction Current, Procreation Procreating) __state)
     {
         __state = (current, procreating);
         // Cleared before any early return, so no outer call's state leaks into this one.
@@ -420,9 +420,9 @@ internal static class NaturalBreeding
     /// <summary>
     /// Finalizers run even when the original throws, so the outer state is always restored.
     /// </summary>
-    private static void BirthFinalizer((Reproduction, Procreation) __state)
+    private static void BirthFinalizer((Reproduction Current, Procreation Procreating) __state)
     {
-        current = __state.Item1;
-        procreating = __state.Item2;
+        current = __state.Current;
+        procreating = __state.Procreating;
     }
 }

@@ -78,10 +78,10 @@ namespace DraleVia
         }
 
         /// <summary>
-        /// Item1 is the per-meal value; Item2, read in RegenerationPrefix, is the per-day value.
+        /// Meal is the per-meal value; Daily, read in RegenerationPrefix, is the per-day value.
         /// </summary>
         internal static void HealFromMeal(Tameable tame) =>
-            Heal(tame.GetComponent<Character>(), CompanionNetwork.NeckHealing.Item1, true);
+            Heal(tame.GetComponent<Character>(), CompanionNetwork.NeckHealing.Meal, true);
 
         /// <summary>
         /// Returning false replaces the game's regeneration for registered tamed necks. Every other
@@ -94,7 +94,7 @@ namespace DraleVia
             var data = ___m_nview.GetZDO();
             if (!IsNeck(data) || !feedable.TryGetValue(__instance, out _) || !GameAccess.Tamed(data))
                 return true;
-            float percent = CompanionNetwork.NeckHealing.Item2;
+            float percent = CompanionNetwork.NeckHealing.Daily;
             if (percent <= 0f || __instance.IsAlerted() || !___m_character || !___m_nview.IsOwner())
             {
                 // Time spent alerted, disabled or not owned is dropped, so it never counts toward

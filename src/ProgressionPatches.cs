@@ -21,11 +21,11 @@ namespace DraleVia
         private static readonly ConditionalWeakTable<HitData, object> appliedHits = new ConditionalWeakTable<HitData, object>();
         private static readonly object HitMarker = new object();
         /// <summary>
-        /// Per thread: the hit being modified and the level factor seen for it. Item2 starts at 1
-        /// for each boosted hit.
+        /// Per thread: the hit being modified and the level factor seen for it. LevelFactor starts
+        /// at 1 for each boosted hit.
         /// </summary>
         [ThreadStatic]
-        private static System.ValueTuple<HitData, float> attackCapture;
+        private static (HitData Hit, float LevelFactor) attackCapture;
 
         /// <summary>
         /// Carried from prefix to postfix and finalizer. Previous restores an outer capture when
@@ -33,7 +33,7 @@ namespace DraleVia
         /// </summary>
         private struct DamageState
         {
-            internal System.ValueTuple<HitData, float> Previous;
+            internal (HitData Hit, float LevelFactor) Previous;
             internal HitData.DamageTypes Baseline;
             internal float Bonus;
             internal float Blend;
@@ -141,10 +141,10 @@ namespace DraleVia
             return true;
         }
 
-        private static void HealthPrefix(Character __instance, out System.ValueTuple<Character, float, float> __state) =>
+        private static void HealthPrefix(Character __instance, out (Character Creature, float Maximum, float Fraction) __state) =>
             __state = CaptureHealth(__instance);
 
-        private static System.ValueTuple<Character, float, float> CaptureHealth(Character creature)
+        private static (Character Creature, float Maximum, float Fraction) CaptureHealth(Character creature)
         {
             // The default state has a null character, so the postfix does nothing.
             if (!Plugin.Active || !TamedProgression.UsesHealth(creature) || creature.IsDead()) return default;
@@ -152,12 +152,12 @@ namespace DraleVia
             return (creature, maximum, TamedStatRules.HealthFraction(creature.GetHealth(), maximum));
         }
 
-        private static void HealthPostfix(System.ValueTuple<Character, float, float> __state)
+        private static void HealthPostfix((Character Creature, float Maximum, float Fraction) __state)
         {
-            var character = __state.Item1;
+            var character = __state.Creature;
             // Refreshes only when SetLevel actually changed the maximum.
-            if (!character || character.GetMaxHealth() == __state.Item2) return;
-            TamedProgression.Refresh(character, __state.Item3, null);
+            if (!character || character.GetMaxHealth() == __state.Maximum) return;
+            TamedProgression.Refresh(character, __state.Fraction, null);
         }
 
         /// <summary>
@@ -185,8 +185,8 @@ namespace DraleVia
         private static float CaptureLevelFactor(float value, HitData hit)
         {
             // Records only for the hit the prefix registered. Nested or foreign hits pass through.
-            if (!ReferenceEquals(attackCapture.Item1, hit)) return value;
-            attackCapture.Item2 = value;
+            if (!ReferenceEquals(attackCapture.Hit, hit)) return value;
+            attackCapture.LevelFactor = value;
             return value;
         }
 
@@ -194,15 +194,14 @@ namespace DraleVia
         {
             __state = default;
             if (!Plugin.Active || __0 == null) return;
-            var bonus = TamedProgression.DamageBonus(___m_character);
-            float power = bonus.Item1, start = bonus.Item2;
+            var (power, blend) = TamedProgression.DamageBonus(___m_character);
             if (power <= 0f || appliedHits.TryGetValue(__0, out _)) return;
             __state = new DamageState
             {
                 Previous = attackCapture,
                 Baseline = __0.m_damage,
                 Bonus = power,
-                Blend = start
+                Blend = blend
             };
             // If the factor is never captured, the blend uses 1.
             attackCapture = (__0, 1f);
@@ -216,7 +215,7 @@ namespace DraleVia
             // Example: a bonus of 0.2 with a blended value of 1.5 gives a rate of 0.3, so a
             // baseline slash of 10 adds 3.
             float rate = __state.Bonus * TamedStatRules.BlendedBaseline(1f,
-                attackCapture.Item2, __state.Blend);
+                attackCapture.LevelFactor, __state.Blend);
             // Only types still positive after the call get a bonus. It is computed from the
             // pre-call baseline, so the level multiplier is not compounded.
             if (damage.m_damage > 0f) damage.m_damage += baseline.m_damage * rate;

@@ -279,7 +279,7 @@ static class TamedProgression
     /// Only the owner applies the growth transfer. The explicit fraction keeps the child's health
     /// share across the new maximum.
     /// </summary>
-    internal static void FinishGrowth(Character child, (float health, float damage, long owner) previous, float healthFraction)
+    internal static void FinishGrowth(Character child, (float loyalty, float effectiveness, long care) previous, float healthFraction)
     {
         if (!child || !byCharacter.TryGetValue(child, out Creature entry)
             || !entry.View.IsValid() || !entry.View.IsOwner())
@@ -538,7 +538,7 @@ static class TamedProgression
     /// <summary>
     /// Only the owner of a tamed creature gets damage. A level-1 creature gets a blend of 0.
     /// </summary>
-    internal static (float strength, float preset) DamageBonus(Character character)
+    internal static (float strength, float blend) DamageBonus(Character character)
     {
         if (!Enabled || !character || !byCharacter.TryGetValue(character, out Creature entry)
             || entry.Damage <= 0f || !entry.View.IsValid() || !entry.View.IsOwner()
@@ -560,7 +560,7 @@ static class TamedProgression
     /// <summary>
     /// This reads without persisting, so the preview can run on data this client does not own.
     /// </summary>
-    internal static (float strength, float preset) PreviewDamageBonus(Character character, ZDO data)
+    internal static (float strength, float blend) PreviewDamageBonus(Character character, ZDO data)
     {
         if (!Enabled || data == null || !byCharacter.TryGetValue(character, out Creature entry))
             return (0f, 0f);

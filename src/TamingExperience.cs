@@ -28,7 +28,7 @@ internal static class TamingExperience {
   private static Dictionary<long, SkillSample> samples = [];
   private static Dictionary<long, SkillSample> sampleBuffer = [];
   [ThreadStatic] private static Player? dropper;
-  [ThreadStatic] private static (ItemDrop, long) eatenFood;
+  [ThreadStatic] private static (ItemDrop Item, long Dropper) eatenFood;
   internal const int BalrondProvider = 1;
   internal const int DordetorProvider = 2;
 
@@ -342,7 +342,7 @@ internal static class TamingExperience {
   private static long FoodDropperFromWorld(ItemDrop item) =>
       GameAccess.Data(item)?.GetLong(DropperKey) ?? 0;
   internal static long FoodDropper(ItemDrop item) =>
-      ReferenceEquals(eatenFood.Item1, item) ? eatenFood.Item2 : FoodDropperFromWorld(item);
+      ReferenceEquals(eatenFood.Item, item) ? eatenFood.Dropper : FoodDropperFromWorld(item);
   internal static void EndMeal() => eatenFood = default;
 
   /// <summary>
@@ -360,7 +360,7 @@ internal static class TamingExperience {
     source.Destroy();
   }
 
-  internal static (long, long) BeforeFeed(Tameable tame, ItemDrop? item) {
+  internal static (long Feeder, long LastFeeding) BeforeFeed(Tameable tame, ItemDrop? item) {
     if (!EarnsXp || item is null || !tame.IsHungry()) {
       return default;
     }
