@@ -9,7 +9,6 @@ using Jotunn.Entities;
 using Jotunn.Managers;
 using Jotunn.Utils;
 using UnityEngine;
-using RecallResources = Jotunn.Configs.RequirementConfig;
 
 namespace DraleVia;
 
@@ -63,11 +62,11 @@ internal static class RecallContent
                 MinStationLevel = 1,
                 Requirements =
                 [
-                    new RecallResources(CoreItem, 5, 0, true),
-                    new RecallResources("ElderBark", 20, 1, true),
-                    new RecallResources("Iron", 10, 0, true),
-                    new RecallResources("Crystal", 20, 1, true),
-                    new RecallResources("Upgrader0Weapon", 1, 0, true),
+                    new RequirementConfig(CoreItem, 5, 0, true),
+                    new RequirementConfig("ElderBark", 20, 1, true),
+                    new RequirementConfig("Iron", 10, 0, true),
+                    new RequirementConfig("Crystal", 20, 1, true),
+                    new RequirementConfig("Upgrader0Weapon", 1, 0, true),
                 ],
                 Enabled = true
             });
@@ -97,10 +96,10 @@ internal static class RecallContent
                 CraftingStation = "forge",
                 Requirements =
                 [
-                    new RecallResources("Iron", 20, 0, true),
-                    new RecallResources("Stone", 50, 0, true),
-                    new RecallResources(CoreItem, 10, 0, true),
-                    new RecallResources("ElderBark", 20, 0, true)
+                    new RequirementConfig("Iron", 20, 0, true),
+                    new RequirementConfig("Stone", 50, 0, true),
+                    new RequirementConfig(CoreItem, 10, 0, true),
+                    new RequirementConfig("ElderBark", 20, 0, true)
                 ],
                 Enabled = true
             });
