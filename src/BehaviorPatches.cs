@@ -471,10 +471,10 @@ namespace DraleVia
                 !GameAccess.Eligible(__instance)) return true;
             var summon = data.GetLong(CompanionState.SummonKey) == 1L;
             if (!summon && GameAccess.IsSummon(__instance, data)) return true;
-            var saved = data.GetLong(CompanionState.ControllerKey);
+            var controller = data.GetLong(CompanionState.ControllerKey);
             var monster = GameAccess.Monster(__instance);
             var currentTarget = monster.GetFollowTarget();
-            var playerTarget = currentTarget && (summon || saved != 0L)
+            var playerTarget = currentTarget && (summon || controller != 0L)
                 ? currentTarget.GetComponent<Player>() : null;
             var playerOwner = playerTarget ? playerTarget.GetPlayerID() : 0L;
             var summonerId = 0L;
@@ -501,14 +501,14 @@ namespace DraleVia
                     ___m_unsummonTime = 0f;
             }
             // A controller of 0 means follow nobody.
-            if (saved == 0L)
+            if (controller == 0L)
             {
                 if (currentTarget) monster.SetFollowTarget(null);
             }
-            else if (!playerTarget || playerOwner != saved)
+            else if (!playerTarget || playerOwner != controller)
             {
                 // Reuses the summoner lookup when the controller is the summoner.
-                var player = saved == summonerId ? summoner : GameAccess.FindPlayer(saved);
+                var player = controller == summonerId ? summoner : GameAccess.FindPlayer(controller);
                 if (player)
                     GameAccess.ApplyMovement(__instance, player, summon, true);
                 else if (currentTarget)

@@ -87,14 +87,13 @@ namespace DraleVia
             Clear(data);
             var (minimum, maximum) = MoodRules.Duration(mood);
             data.Set(UntilKey, Loyalty.Now + UnityEngine.Random.Range(minimum, maximum + 1));
-            Character victim;
             if (mood == CreatureMood.Distracted)
             {
                 // Picks a horizontal point within 5 units of the creature.
                 var offset = UnityEngine.Random.insideUnitCircle * 5f;
                 data.Set(DestinationKey, creature.transform.position + new Vector3(offset.x, 0, offset.y));
             }
-            victim = mood == CreatureMood.Scared ? threat
+            var victim = mood == CreatureMood.Scared ? threat
                 : MoodRules.IsHostile(mood) ? ChooseVictim(creature, mood) : null;
             if (victim) data.Set(TargetKey, victim.GetZDOID());
             data.Set(MoodKey, (int)mood);
@@ -194,11 +193,11 @@ namespace DraleVia
         /// </summary>
         private static Character ChooseVictim(Character creature, CreatureMood mood)
         {
-            Character anger = null;
+            Character chosen = null;
             var candidates = 0;
             foreach (var target in Character.GetAllCharacters())
-                if (CanAttack(creature, target, mood) && UnityEngine.Random.Range(0, ++candidates) == 0) anger = target;
-            return anger;
+                if (CanAttack(creature, target, mood) && UnityEngine.Random.Range(0, ++candidates) == 0) chosen = target;
+            return chosen;
         }
 
         /// <summary>

@@ -861,17 +861,17 @@ namespace DraleVia
                 if (Vector3.Distance(player.GetPosition(), data.GetPosition()) > Plugin.Settings.NearbyRange.Value) { Reply(sender, "Creature is outside host command range."); return; }
                 // Tick first so a command that is already confirmed no longer blocks this one.
                 Tick(); if (HasPendingCommand(id) || RecallNetwork.TargetBusy(id)) { Reply(sender, "A command is already pending for this creature."); return; }
-                var sampleStored = CompanionState.Read(data);
-                string sampleFollow = GameAccess.SavedFollow(data); bool sampleSummon = GameAccess.IsSummon(data);
-                CompanionState sample = GameAccess.ControlState(sampleStored, sampleSummon, sampleFollow, actor, playerName);
-                if (sampleSummon && !Plugin.Settings.Summons.Value) { Reply(sender, "Summon commands are disabled."); return; }
-                if (sampleSummon && sample.Owner == 0L) { Reply(sender, "The original summoner must manage this summon first."); return; }
+                var stored = CompanionState.Read(data);
+                string savedFollow = GameAccess.SavedFollow(data); bool summon = GameAccess.IsSummon(data);
+                CompanionState control = GameAccess.ControlState(stored, summon, savedFollow, actor, playerName);
+                if (summon && !Plugin.Settings.Summons.Value) { Reply(sender, "Summon commands are disabled."); return; }
+                if (summon && control.Owner == 0L) { Reply(sender, "The original summoner must manage this summon first."); return; }
                 // The owner touching a summon that still waits for a slot puts the slot request
                 // back in the queue.
-                if (sampleSummon && sample.AwaitingSlot && sample.Owner == actor) QueueSummon(sender, id);
+                if (summon && control.AwaitingSlot && control.Owner == actor) QueueSummon(sender, id);
                 // A creature never handled by this system that already follows someone else by the
                 // game's own follow name cannot be taken over.
-                if (!sampleSummon && sampleStored.Revision == 0 && sample.Controller != actor && !string.IsNullOrEmpty(sampleFollow)) { Reply(sender, "This creature already has a follow assignment."); return; }
+                if (!summon && stored.Revision == 0 && control.Controller != actor && !string.IsNullOrEmpty(savedFollow)) { Reply(sender, "This creature already has a follow assignment."); return; }
 
                 RosterUsage usage = command == Command.Claim || command == Command.Follow
                     ? CountRoster(actor, playerName,
@@ -881,12 +881,12 @@ namespace DraleVia
                 string transferName = "";
                 if (command == Command.Transfer)
                 {
-                    if (sampleSummon || GameAccess.SummonerId(data) != 0L) { Reply(sender, "Summons may only be loaned."); return; }
+                    if (summon || GameAccess.SummonerId(data) != 0L) { Reply(sender, "Summons may only be loaned."); return; }
                     // A transfer goes ahead only if the borrower and revision still match what the
                     // client confirmed.
-                    if (sample.Owner != actor || expectedBorrower == 0L || sample.Borrower != expectedBorrower || sampleStored.Revision != expectedRevision)
+                    if (control.Owner != actor || expectedBorrower == 0L || control.Borrower != expectedBorrower || stored.Revision != expectedRevision)
                     { Reply(sender, "The loan changed. Reopen the transfer confirmation."); return; }
-                    transferRecipient = sample.Borrower;
+                    transferRecipient = control.Borrower;
                     Player localRecipient = Player.m_localPlayer;
                     // A transfer counts the recipient's roster, because the creature moves into
                     // the recipient's limits.
@@ -906,18 +906,18 @@ namespace DraleVia
                     }
                 }
                 DistanceBounds bounds = HostBounds;
-                string denied = Rules.Decide(command, actor, sample, Plugin.Settings.Claiming.Value, Plugin.Settings.UnclaimedFollow.Value, usage.Claims, usage.Followers, usage.ClaimLimit,
+                string denied = Rules.Decide(command, actor, control, Plugin.Settings.Claiming.Value, Plugin.Settings.UnclaimedFollow.Value, usage.Claims, usage.Followers, usage.ClaimLimit,
                     usage.FollowerLimit, out CompanionState next, distanceCm,
                     Plugin.Settings.Combat.Value, bounds.Enabled, bounds.Min, bounds.Max,
                     playerName, transferRecipient, transferName);
                 if (denied != null) { Reply(sender, denied); return; }
                 if (command == Command.Follow && Loyalty.RefusesFollow(data)) { Reply(sender, "This companion is doing its own thing. Try again when it settles."); return; }
                 if (command == Command.Reassure && !MoodRules.IsMild(CompanionMood.Current(data))) { Reply(sender, "This companion has no mild mood to reassure."); return; }
-                GameObject prefab = GameAccess.Instance(id);
-                string target = GameAccess.CommandLabel(prefab ? prefab.GetComponent<Tameable>() : null, data);
+                GameObject instance = GameAccess.Instance(id);
+                string target = GameAccess.CommandLabel(instance ? instance.GetComponent<Tameable>() : null, data);
                 // Offering a loan also reapplies movement when the controller stays the same.
-                bool movement = sample.Controller != next.Controller || command == Command.OfferLoan;
-                if (!Dispatch(id, data, sampleStored, sample, next, movement, sender, SuccessMessage(command, target, next, bounds), command))
+                bool movement = control.Controller != next.Controller || command == Command.OfferLoan;
+                if (!Dispatch(id, data, stored, control, next, movement, sender, SuccessMessage(command, target, next, bounds), command))
                     Reply(sender, "Creature simulation owner unavailable. Move closer and retry.");
                 else Tick();
             }

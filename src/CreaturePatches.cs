@@ -18,13 +18,13 @@ internal static class CreaturePatches {
     var interact = AccessTools.Method(typeof(Tameable), nameof(Tameable.Interact), new[] { typeof(Humanoid), typeof(bool), typeof(bool) });
     var command = AccessTools.Method(typeof(Tameable), nameof(Tameable.RPC_Command), new[] { typeof(long), typeof(ZDOID), typeof(bool) });
     var unsummon = AccessTools.DeclaredMethod(typeof(Tameable), "UnsummonMaxInstances", new[] { typeof(int) });
-    var beingLookedAt = AccessTools.Method(typeof(Tameable), nameof(Tameable.GetHoverText), Type.EmptyTypes);
+    var hover = AccessTools.Method(typeof(Tameable), nameof(Tameable.GetHoverText), Type.EmptyTypes);
     var input = AccessTools.Method(typeof(Player), nameof(Player.TakeInput), Type.EmptyTypes);
     var tame = AccessTools.Method(typeof(Tameable), nameof(Tameable.Tame), Type.EmptyTypes);
     var consume = AccessTools.Method(typeof(Tameable), nameof(Tameable.OnConsumedItem), new[] { typeof(ItemDrop) });
     // These methods are required, and a missing one stops installation. The optional targets below
     // are skipped when absent.
-    if (awake is null || interact is null || command is null || beingLookedAt is null || tame is null || consume is null ||
+    if (awake is null || interact is null || command is null || hover is null || tame is null || consume is null ||
         input is null || input.ReturnType != typeof(bool)) {
       throw new System.MissingMethodException("Required Tameable or Player methods not found.");
     }
@@ -41,7 +41,7 @@ internal static class CreaturePatches {
     if (unsummon is not null) {
       harmony.Patch(unsummon, transpiler: Patch(nameof(StaffLimitTranspiler)));
     }
-    harmony.Patch(beingLookedAt, Patch(nameof(HoverPrefix)), Patch(nameof(HoverPostfix)), finalizer: Patch(nameof(InteractFinalizer)));
+    harmony.Patch(hover, Patch(nameof(HoverPrefix)), Patch(nameof(HoverPostfix)), finalizer: Patch(nameof(InteractFinalizer)));
     harmony.Patch(AccessTools.DeclaredMethod(typeof(Character), nameof(Character.GetHoverText)),
       postfix: Patch(nameof(CharacterHoverPostfix)));
     harmony.Patch(input, postfix: Patch(nameof(InputPostfix)));
@@ -266,9 +266,9 @@ internal static class CreaturePatches {
     if (!__state) return;
     var view = GameAccess.View(__instance);
     if (!(bool)view || !view.IsValid() || !view.IsOwner()) return;
-    var follow = __instance.GetComponent<MonsterAI>();
+    var monster = __instance.GetComponent<MonsterAI>();
     var data = view.GetZDO();
-    var summoner = follow ? follow.GetFollowTarget() : null;
+    var summoner = monster ? monster.GetFollowTarget() : null;
     var owner = summoner ? summoner.GetComponent<Player>() : null;
     var ownerData = GameAccess.Data(owner);
     // The sender must own the summoner's player ZDO and name that ZDO, and the saved follow name
@@ -320,8 +320,8 @@ internal static class CreaturePatches {
     // Transformation is replacement without a duration cleanup. Retain every creature to avoid
     // double-removal and preserve the fail-closed behavior during partial propagation.
     if (data.GetInt(GameAccess.StaffCastLimitKey, 0) > 0) return new List<Character>();
-    var wrapper = summon.GetComponent<MonsterAI>().GetFollowTarget();
-    if ((bool)wrapper && wrapper.GetComponent<Player>() is { } player) {
+    var followTarget = summon.GetComponent<MonsterAI>().GetFollowTarget();
+    if ((bool)followTarget && followTarget.GetComponent<Player>() is { } player) {
       var id = player.GetPlayerID();
       // A zero player ID leaves the native candidate list untouched.
       if (id == 0) return characters;
@@ -378,33 +378,33 @@ internal static class CreaturePatches {
     // Native Tameable.GetHoverText deliberately reveals nothing for an untamed tameable. Honor
     // that boundary even though the mod patches its Character base method for its own targets.
     if (!GameAccess.Tamed(data)) return;
-    var follower = player.GetPlayerID();
-    var fallback = GameAccess.SavedFollow(data);
-    var state = GameAccess.ControlState(CompanionState.Read(data, true), GameAccess.IsSummon(tame, data), fallback, follower, player.GetPlayerName());
+    var playerId = player.GetPlayerID();
+    var savedFollow = GameAccess.SavedFollow(data);
+    var state = GameAccess.ControlState(CompanionState.Read(data, true), GameAccess.IsSummon(tame, data), savedFollow, playerId, player.GetPlayerName());
     // An empty base text gets the creature's name first.
     if (string.IsNullOrEmpty(text) && creature is Character hovered) text = HoverSafe(hovered.GetHoverName());
     var character = tame ? tame.GetComponent<Character>() : creature as Character;
     // Trust is shown only where the creature reports it.
-    var mood = character ? Loyalty.Display(character, data) : null;
-    if (mood is not null) text += "\n<color=#e2c28c>Trust " + mood.Value + "%</color>";
+    var trust = character ? Loyalty.Display(character, data) : null;
+    if (trust is not null) text += "\n<color=#e2c28c>Trust " + trust.Value + "%</color>";
     // An active mood is shown beneath the trust value.
-    if (mood is not null && CompanionMood.Current(data) != CreatureMood.Normal)
+    if (trust is not null && CompanionMood.Current(data) != CreatureMood.Normal)
       // Hover is TextMeshPro rich text, not legacy Unity GUI markup, so color is explicit.
       text += "\n<color=#e2c28c>" + HoverSafe(character.GetHoverName() + " " + CompanionMood.Text(character, data)) + "</color>";
     text += "\n<color=#e2c28c>" + HoverSafe(GameAccess.OwnershipText(state)) + "</color>";
     var loan = GameAccess.LoanText(state);
     if (loan.Length != 0)
       text += "\n<color=#e2c28c>" + HoverSafe(loan) + "</color>";
-    var key = Plugin.Settings.Inspect.Value;
-    if (Plugin.Settings.Menu.Value) text += "\n[<color=yellow>" + key + "</color>] Inspect creature";
+    var inspectKey = Plugin.Settings.Inspect.Value;
+    if (Plugin.Settings.Menu.Value) text += "\n[<color=yellow>" + inspectKey + "</color>] Inspect creature";
     // Without command rights, the inspect line is the last one added.
-    if (!GameAccess.AllowsCommands(tame, state, fallback, follower)) return;
-    var owned = state.Controller == follower;
-    if (owned ? state.CanControl(follower) : !Loyalty.RefusesFollow(data) && state.CanFollow(follower, Plugin.Settings.UnclaimedFollow.Value)) {
-      var key2 = Plugin.Settings.QuickFollow.Value;
+    if (!GameAccess.AllowsCommands(tame, state, savedFollow, playerId)) return;
+    var owned = state.Controller == playerId;
+    if (owned ? state.CanControl(playerId) : !Loyalty.RefusesFollow(data) && state.CanFollow(playerId, Plugin.Settings.UnclaimedFollow.Value)) {
+      var followKey = Plugin.Settings.QuickFollow.Value;
       // The owner sees "Stay". A non-owner of an owned creature with no borrower sees "Borrow and
       // follow", and anyone else sees "Follow me".
-      text += "\n[<color=yellow>" + key2 + "</color>] " + (owned ? "Stay" : state.Owner != 0 && state.Owner != follower && state.Borrower == 0 ? "Borrow and follow" : "Follow me");
+      text += "\n[<color=yellow>" + followKey + "</color>] " + (owned ? "Stay" : state.Owner != 0 && state.Owner != playerId && state.Borrower == 0 ? "Borrow and follow" : "Follow me");
     }
   }
 

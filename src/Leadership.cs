@@ -99,9 +99,9 @@ namespace DraleVia
             if (Time.unscaledTime < nextSync) return; nextSync = Time.unscaledTime + 2f;
             // Elapsed game time is capped at 3 seconds, so a long hitch cannot grant a burst. At 6
             // per minute with a 2-second gap, the player gains 0.2.
-            float gain = Mathf.Clamp(now - lastSample, 0f, 3f); lastSample = now;
+            float elapsed = Mathf.Clamp(now - lastSample, 0f, 3f); lastSample = now;
             float ratePerMinute = CompanionNetwork.LeadershipTraining.PerMinute;
-            if (!player.IsDead() && ratePerMinute > 0 && gain > 0 && HasNearbyFollower(player)) player.RaiseSkill(skill, ratePerMinute * gain / 60f);
+            if (!player.IsDead() && ratePerMinute > 0 && elapsed > 0 && HasNearbyFollower(player)) player.RaiseSkill(skill, ratePerMinute * elapsed / 60f);
             ZNetView view = GameAccess.View(player);
             // Only the owner writes the level to the shared ZDO, and only when it changes, so
             // other clients read it through Level(ZDO).
@@ -109,15 +109,15 @@ namespace DraleVia
         }
         static bool HasNearbyFollower(Player player)
         {
-            long player_id = player.GetPlayerID(); string name = player.GetPlayerName(); float radius = CompanionNetwork.CommandRange;
+            long playerId = player.GetPlayerID(); string name = player.GetPlayerName(); float radius = CompanionNetwork.CommandRange;
             foreach (Character candidate in Character.GetAllCharacters())
             {
                 if (!candidate || candidate == player || candidate.IsDead() || !candidate.IsTamed()) continue;
                 if ((candidate.transform.position - player.transform.position).sqrMagnitude > radius * radius) continue;
-                ZDO character = GameAccess.Data(candidate); if (character == null) continue;
+                ZDO data = GameAccess.Data(candidate); if (data == null) continue;
                 // Followers with no revision yet fall back to matching the saved follow name.
-                bool controlled = character.GetLong(CompanionState.ControllerKey, 0) == player_id
-                    || (character.GetLong(CompanionState.RevisionKey, 0) == 0 && GameAccess.SavedFollow(character) == name);
+                bool controlled = data.GetLong(CompanionState.ControllerKey, 0) == playerId
+                    || (data.GetLong(CompanionState.RevisionKey, 0) == 0 && GameAccess.SavedFollow(data) == name);
                 if (controlled && GameAccess.Eligible(candidate.GetComponent<Tameable>())) return true;
             }
             return false;

@@ -83,11 +83,11 @@ namespace DraleVia
                 : creature
                     ? creature.gameObject.name.Replace("(Clone)", "").Trim()
                     : "";
-            var component = prefab ? prefab.GetComponent<Character>() : null;
+            var prefabCharacter = prefab ? prefab.GetComponent<Character>() : null;
             var tame = creature ? creature.GetComponent<Tameable>() : null;
             var summon = creature ? GameAccess.IsSummon(tame, data) : GameAccess.IsSummon(data);
             // Max health prefers the prefab value over the live instance's.
-            var maxHealth = component ? component.m_health : creature ? creature.m_health : 0f;
+            var maxHealth = prefabCharacter ? prefabCharacter.m_health : creature ? creature.m_health : 0f;
             return rules.Profile(name, summon, LoyaltyRules.IsDomesticated(name), maxHealth);
         }
 
@@ -200,28 +200,28 @@ namespace DraleVia
                 if (Plugin.Active && view.IsValid() && sender == view.GetZDO().GetOwner() && message.Length <= 250)
                     Plugin.Notify(message);
             });
-            view.Register<ZDOID>(PetRpc, (sender, playerId) =>
+            view.Register<ZDOID>(PetRpc, (sender, playerZdoId) =>
             {
                 if (!Plugin.Active || !view.IsValid() || !view.IsOwner()) return;
                 var rules = CompanionNetwork.LoyaltyRules;
                 if (rules?.Enabled != true)
                     return;
                 var data = view.GetZDO();
-                var request = ZDOMan.instance?.GetZDO(playerId);
+                var playerData = ZDOMan.instance?.GetZDO(playerZdoId);
                 // The requesting player's ZDO must be owned by the sender and lie within 6 m of
                 // the creature.
-                if (request == null || request.GetOwner() != sender
-                        || Vector3.Distance(request.GetPosition(), data.GetPosition()) > 6f
+                if (playerData == null || playerData.GetOwner() != sender
+                        || Vector3.Distance(playerData.GetPosition(), data.GetPosition()) > 6f
                         || !GameAccess.Tamed(data) || !GameAccess.Eligible(tame)) return;
-                var player = GameAccess.PlayerId(request);
+                var playerId = GameAccess.PlayerId(playerData);
                 var state = GameAccess.ControlState(CompanionState.Read(data, true),
-                    GameAccess.IsSummon(tame, data), GameAccess.SavedFollow(data), player,
-                    GameAccess.FindPlayer(player)?.GetPlayerName() ?? "");
+                    GameAccess.IsSummon(tame, data), GameAccess.SavedFollow(data), playerId,
+                    GameAccess.FindPlayer(playerId)?.GetPlayerName() ?? "");
                 // A never-revised state that still carries a saved follow name counts as unclaimed
                 // and cannot be petted.
                 var unclaimed = state.Revision == 0L && state.Controller == 0L
                     && GameAccess.SavedFollow(data).Length != 0;
-                if (!CanCare(state, player) || unclaimed) return;
+                if (!CanCare(state, playerId) || unclaimed) return;
                 var creature = tame.GetComponent<Character>();
                 if (!creature || creature.IsDead()) return;
                 if (data.GetFloat(ValueKey, -1f) < 0f) Initialize(data, rules, creature);
@@ -233,7 +233,7 @@ namespace DraleVia
                     && Change(tame, data, rules, rules.Pet))
                 {
                     data.Set(PetKey, now);
-                    CompanionBond.Gain(data, state, player, 0.75f, now);
+                    CompanionBond.Gain(data, state, playerId, 0.75f, now);
                 }
                 var soothed = CompanionMood.Soothe(data, true,
                     data.GetFloat(ValueKey, 50f), data.GetFloat(EffectivenessKey, 50f),
@@ -370,10 +370,10 @@ namespace DraleVia
             var creature = tame.GetComponent<Character>();
             if (!creature || creature.IsDead() || !GameAccess.Eligible(tame)) return;
             var state = CompanionState.Read(data, true);
-            var wasControlled = state.Controller;
+            var previousController = state.Controller;
             if (state.ClearOrphanedLoan())
             {
-                if (wasControlled != state.Controller)
+                if (previousController != state.Controller)
                     GameAccess.ApplyMovement(tame, null, state.IsSummon, true);
                 state.Revision += 1;
                 state.Write(data);
@@ -443,13 +443,13 @@ namespace DraleVia
                     || rules.RiskPercent <= 0f) return;
             // Mood time grows by at most 10 s per pass, matching the update throttle, so long gaps
             // cannot force an immediate roll.
-            var risk = data.GetLong(FollowSecondsKey, 0L) +
+            var moodSeconds = data.GetLong(FollowSecondsKey, 0L) +
                 Math.Min(
                     10L,
                     Math.Max(0L, now - previous));
             // Time builds up until CheckSeconds is reached. Then the counter resets and exactly
             // one mood roll happens.
-            if (risk < rules.CheckSeconds) { data.Set(FollowSecondsKey, risk); return; }
+            if (moodSeconds < rules.CheckSeconds) { data.Set(FollowSecondsKey, moodSeconds); return; }
             data.Set(FollowSecondsKey, 0L);
             var chance = MoodRules.Chance(value, effectiveness,
                 rules.RiskPercent / 12f * profile.Difficulty,
@@ -462,15 +462,15 @@ namespace DraleVia
             // The roll is dropped if control passed to someone else or the summon has no owner.
             if (state.Controller != follower.GetPlayerID()
                     || (state.IsSummon && state.Owner == 0L)) return;
-            var nearby = state.Mode == CombatMode.Passive
+            var threat = state.Mode == CombatMode.Passive
                 ? null
                 : CompanionMood.ScaryEnemy(creature);
-            var output = MoodRules.Roll(value,
+            var mood = MoodRules.Roll(value,
                 UnityEngine.Random.Range(0, 100),
-                nearby != null, rules.Moods.DestructiveEnabled);
+                threat != null, rules.Moods.DestructiveEnabled);
             // Creatures on passive animal AI cannot turn hostile, so they wander off instead.
-            if (MoodRules.IsHostile(output) && ProviderCompatibility.UsesPassiveAnimalAi(monster)) output = CreatureMood.Independent;
-            if (output == CreatureMood.Independent)
+            if (MoodRules.IsHostile(mood) && ProviderCompatibility.UsesPassiveAnimalAi(monster)) mood = CreatureMood.Independent;
+            if (mood == CreatureMood.Independent)
             {
                 GameAccess.ApplyMovement(tame, null, state.IsSummon, false);
                 state.Controller = 0L;
@@ -478,12 +478,12 @@ namespace DraleVia
             }
             // An Independent result, or a state that was never written, needs a new revision so
             // peers pick up the change.
-            if (output == CreatureMood.Independent || state.Revision == 0L)
+            if (mood == CreatureMood.Independent || state.Revision == 0L)
             {
                 state.Revision += 1;
                 state.Write(data);
             }
-            CompanionMood.Start(data, creature, output, nearby);
+            CompanionMood.Start(data, creature, mood, threat);
             Notify(tame, state, follower.GetPlayerID(),
                 GameAccess.CommandLabel(tame, data) + " " + CompanionMood.Text(creature, data) + ".");
         }
@@ -495,16 +495,16 @@ namespace DraleVia
             if (tame.HaveRider() || BondBroken(data)) return;
             var summon = GameAccess.IsSummon(tame, data);
             var prefab = GameAccess.Prefab(data);
-            var component = prefab ? prefab.GetComponent<Character>() : null;
+            var prefabCharacter = prefab ? prefab.GetComponent<Character>() : null;
             var label = GameAccess.CommandLabel(tame, data);
             if (tame.m_saddleItem) tame.DropSaddle(creature.transform.position);
             GameAccess.ApplyMovement(tame, null, summon, false);
-            if (component)
+            if (prefabCharacter)
             {
                 // Faction and group go back to the prefab's, so the creature behaves as wild
                 // again.
-                creature.m_faction = component.m_faction;
-                creature.m_group = component.m_group;
+                creature.m_faction = prefabCharacter.m_faction;
+                creature.m_group = prefabCharacter.m_group;
             }
             data.Set(BrokenKey, true);
             CompanionMood.ResetBond(data);

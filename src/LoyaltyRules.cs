@@ -79,16 +79,16 @@ sealed class LoyaltyRules
                 LoyaltyProfile defaults = Profile(key, false, IsDomesticated(key), 0);
                 species[key] = new(oldStart, oldStart, defaults.EffectMin, defaults.EffectMax, gain, loss, sensitivity);
             }
-            else if ((numbers.Length == 6 || numbers.Length == 7) && Number(numbers[0], 1, 100, out float start1) &&
-                Number(numbers[1], start1, 100, out float start2) && Number(numbers[2], 0, 100, out float effect1) &&
-                Number(numbers[3], effect1, 100, out float effect2) && Number(numbers[4], 0, 10, out float gainScale) &&
+            else if ((numbers.Length == 6 || numbers.Length == 7) && Number(numbers[0], 1, 100, out float startMin) &&
+                Number(numbers[1], startMin, 100, out float startMax) && Number(numbers[2], 0, 100, out float effectMin) &&
+                Number(numbers[3], effectMin, 100, out float effectMax) && Number(numbers[4], 0, 10, out float gainScale) &&
                 Number(numbers[5], 0, 10, out float lossScale))
             {
                 // Risk defaults to 1. A seventh value that fails to parse or falls outside 0..10
                 // drops the whole entry.
                 float risk = 1;
                 if (numbers.Length != 7 || Number(numbers[6], 0, 10, out risk))
-                    species[key] = new(start1, start2, effect1, effect2, gainScale, lossScale, risk);
+                    species[key] = new(startMin, startMax, effectMin, effectMax, gainScale, lossScale, risk);
             }
         }
     }
@@ -118,10 +118,10 @@ sealed class LoyaltyRules
             // Rows whose cell count differs from the header are skipped. Column 0 is always taken
             // as the prefab name, and roster entries keep the default difficulty and star penalty.
             string[] cells = csv.Split(row);
-            if (cells.Length == header.Length && Number(cells[columns[0]], 1, 100, out float s1) && Number(cells[columns[1]], s1, 100, out float s2) &&
-                Number(cells[columns[2]], 0, 100, out float e1) && Number(cells[columns[3]], e1, 100, out float e2) &&
-                Number(cells[columns[4]], 0, 10, out float g) && Number(cells[columns[5]], 0, 10, out float l))
-                values[cells[0]] = new(s1, s2, e1, e2, g, l);
+            if (cells.Length == header.Length && Number(cells[columns[0]], 1, 100, out float startMin) && Number(cells[columns[1]], startMin, 100, out float startMax) &&
+                Number(cells[columns[2]], 0, 100, out float effectMin) && Number(cells[columns[3]], effectMin, 100, out float effectMax) &&
+                Number(cells[columns[4]], 0, 10, out float gain) && Number(cells[columns[5]], 0, 10, out float loss))
+                values[cells[0]] = new(startMin, startMax, effectMin, effectMax, gain, loss);
         }
         return values;
     }
@@ -144,8 +144,8 @@ sealed class LoyaltyRules
         if(domestic) return new(50, 66, 85, 98, 1, 1, 1);
         // Health 500 counts as 1, capped at 2. Each unit lowers all four bounds by 8. For example,
         // health 250 gives starting loyalty 30..46 and effectiveness 38..60.
-        float newborn = Clamp(health / 500, 0, 2);
-        return new(34 - newborn * 8, 50 - newborn * 8, 42 - newborn * 8, 64 - newborn * 8, 1, 1);
+        float healthScale = Clamp(health / 500, 0, 2);
+        return new(34 - healthScale * 8, 50 - healthScale * 8, 42 - healthScale * 8, 64 - healthScale * 8, 1, 1);
     }
 
     /// <summary>

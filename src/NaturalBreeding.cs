@@ -70,7 +70,7 @@ internal static class NaturalBreeding
         if (AccessTools.DeclaredMethod(typeof(Procreation), nameof(Procreation.MakePregnant),
             Type.EmptyTypes) is { } pregnancy)
             harmony.Patch(pregnancy, postfix: Patch(nameof(PregnancyPostfix)));
-        foreach (var (type, first, steady, growth, finish) in new[]
+        foreach (var (type, methodName, prefixName, postfixName, finalizerName) in new[]
         {
             (typeof(Procreation), nameof(Procreation.Procreate), nameof(BirthPrefix), nameof(BirthPostfix), nameof(BirthFinalizer)),
             (typeof(EggGrow), nameof(EggGrow.GrowUpdate), nameof(BirthPrefix), nameof(BirthPostfix), nameof(BirthFinalizer)),
@@ -79,15 +79,15 @@ internal static class NaturalBreeding
         })
         {
             // Only parameterless overloads are patched, and a missing one is skipped.
-            if (AccessTools.DeclaredMethod(type, first, Type.EmptyTypes) is not { } method) continue;
+            if (AccessTools.DeclaredMethod(type, methodName, Type.EmptyTypes) is not { } method) continue;
             try
             {
-                var prefix = Patch(steady);
+                var prefix = Patch(prefixName);
                 // Run ahead of StarLevelSystem's blocking prefixes.
                 prefix.priority = Priority.First;
                 prefix.before = new[] { "MidnightsFX.StarLevelSystem" };
                 harmony.Patch(method, prefix,
-                    Patch(growth), Patch(nameof(BirthTranspiler)), Patch(finish));
+                    Patch(postfixName), Patch(nameof(BirthTranspiler)), Patch(finalizerName));
             }
             catch (Exception error)
             {
@@ -99,9 +99,9 @@ internal static class NaturalBreeding
         if (Chainloader.PluginInfos.TryGetValue("MidnightsFX.StarLevelSystem", out var info) &&
             info.Metadata.Version.ToString() == "1.34.0")
         {
-            var owner = info.Instance?.GetType().Assembly.GetType(
+            var patchType = info.Instance?.GetType().Assembly.GetType(
                 "StarLevelSystem.modules.LevelSystem.LevelPatches+EggHatchSpawnPatch");
-            var prefix = owner == null ? null : AccessTools.DeclaredMethod(owner, "Prefix", new[] { typeof(EggHatch) });
+            var prefix = patchType == null ? null : AccessTools.DeclaredMethod(patchType, "Prefix", new[] { typeof(EggHatch) });
             if (prefix?.ReturnType == typeof(bool))
             {
                 try

@@ -110,11 +110,11 @@ namespace DraleVia
             original.opcode = OpCodes.Call; original.operand = comparison;
             var call = code[index];
             call.opcode = OpCodes.Call; call.operand = apply;
-            var restoreComposition = generator.DefineLabel();
-            code[index + 1].labels.Add(restoreComposition);
+            var continueOriginal = generator.DefineLabel();
+            code[index + 1].labels.Add(continueOriginal);
             // A false result branches on to the rest of the original method. A true result returns
             // straight away, which is valid because the method returns void.
-            code.Insert(index + 1, new CodeInstruction(OpCodes.Brfalse_S, restoreComposition));
+            code.Insert(index + 1, new CodeInstruction(OpCodes.Brfalse_S, continueOriginal));
             code.Insert(index + 2, new CodeInstruction(OpCodes.Ret));
             TamedProgression.HealthSupported = true;
             return code;

@@ -77,7 +77,7 @@ namespace DraleVia
             if (localPayment != null) { Plugin.Notify("A recall is in progress."); return; }
             long cooldown = RecallContent.CooldownUntil(player) - RecallContent.Now;
             if (cooldown > 0) { Plugin.Notify($"Staff of Recall ready in {cooldown / 60}:{cooldown % 60:00}."); return; }
-            var p = new ZPackage(); p.Write((int)Request.Staff); p.Write(player.GetSkillFactor(Skills.SkillType.BloodMagic)); WriteGround(p, player.transform.position); ToHost(RequestRpc, p);
+            var request = new ZPackage(); request.Write((int)Request.Staff); request.Write(player.GetSkillFactor(Skills.SkillType.BloodMagic)); WriteGround(request, player.transform.position); ToHost(RequestRpc, request);
         }
         internal static void ListMonument(ZDOID monument) => MonumentRequest(Request.List, monument, null);
         internal static void DepositCore(ZDOID monument, int amount) => MonumentRequest(Request.Deposit, monument, null, amount);
@@ -88,15 +88,15 @@ namespace DraleVia
             if (!Ready) { Plugin.Notify("The recall monument is unavailable."); return; }
             GameObject monumentObject = GameAccess.Instance(monument);
             if (!monumentObject || !PrivateArea.CheckAccess(monumentObject.transform.position, 0f, true, false)) return;
-            var p = new ZPackage(); p.Write((int)action); p.Write(monument);
-            if (action == Request.Deposit) p.Write(amount);
+            var request = new ZPackage(); request.Write((int)action); request.Write(monument);
+            if (action == Request.Deposit) request.Write(amount);
             if (action == Request.Monument)
             {
                 if (selected == null || selected.Count == 0 || selected.Count > RecallRules.MaxBatch) return;
-                p.Write(selected.Count); foreach (ZDOID id in selected) p.Write(id);
-                WriteGround(p, monumentObject.transform.position);
+                request.Write(selected.Count); foreach (ZDOID id in selected) request.Write(id);
+                WriteGround(request, monumentObject.transform.position);
             }
-            ToHost(RequestRpc, p);
+            ToHost(RequestRpc, request);
         }
 
         private static void ReceiveRequest(long sender, ZPackage packet)
@@ -119,7 +119,7 @@ namespace DraleVia
                 if (error != null) { Result(sender, 0, actor, false, 0, 0, error, ZDOID.None); return; }
                 active.Add(actor, recall);
                 if (action == Request.Monument) StartMoves(recall);
-                else { var q = new ZPackage(); q.Write(recall.Id); q.Write(actor); q.Write(recall.Health); q.Write(recall.Eitr); q.Write(recall.Deposit); rpc.InvokeRoutedRPC(sender, PayRpc, q); }
+                else { var payment = new ZPackage(); payment.Write(recall.Id); payment.Write(actor); payment.Write(recall.Health); payment.Write(recall.Eitr); payment.Write(recall.Deposit); rpc.InvokeRoutedRPC(sender, PayRpc, payment); }
             }
             catch (System.Exception e) { Plugin.Log.LogWarning($"Recall request: {e}"); }
         }
@@ -190,12 +190,12 @@ namespace DraleVia
         private static List<Entry> EligibleEntries(long actor, bool staff, Vector3 origin, HashSet<ZDOID> selected = null)
         {
             var entries = new List<Entry>(); var objects = GameAccess.Objects; if (objects == null) return entries;
-            string current = GameAccess.PlayerName(actor);
+            string actorName = GameAccess.PlayerName(actor);
             float range = CompanionNetwork.CommandRange;
             foreach (ZDO data in objects.Values)
             {
                 if (selected != null && !selected.Contains(data.m_uid) || !GameAccess.Tamed(data)) continue;
-                CompanionState state = RecallState(data, actor, current);
+                CompanionState state = RecallState(data, actor, actorName);
                 if (!RecallRules.CanRecall(state, actor, staff) || Loyalty.BondBroken(data)) continue;
                 float distance = (data.GetPosition() - origin).magnitude;
                 if (staff && distance <= range) continue;
@@ -203,8 +203,8 @@ namespace DraleVia
                 GameObject go = GameAccess.Instance(data.m_uid), prefab = GameAccess.Prefab(data);
                 var character = go ? go.GetComponent<Character>() : null; var tameable = go ? go.GetComponent<Tameable>() : null;
                 if (character != null && character.IsDead() || tameable != null && tameable.HaveRider()) continue;
-                var source = prefab ? prefab.GetComponent<Character>() : null;
-                string name = character?.GetHoverName() ?? data.GetString(ZDOVars.s_tamedName); if (string.IsNullOrWhiteSpace(name)) name = source?.m_name ?? (prefab ? prefab.name : "Companion"); if (name.Length > 120) name = name.Substring(0, 120);
+                var prefabCharacter = prefab ? prefab.GetComponent<Character>() : null;
+                string name = character?.GetHoverName() ?? data.GetString(ZDOVars.s_tamedName); if (string.IsNullOrWhiteSpace(name)) name = prefabCharacter?.m_name ?? (prefab ? prefab.name : "Companion"); if (name.Length > 120) name = name.Substring(0, 120);
                 entries.Add(new Entry { Id = data.m_uid, Name = name, Following = state.Controller == actor, Summon = state.IsSummon || GameAccess.IsSummon(data), Distance = distance });
             }
             entries.Sort((a, b) => a.Distance.CompareTo(b.Distance)); return entries;
@@ -219,9 +219,9 @@ namespace DraleVia
         private static void SendRoster(long peer, long actor, ZDO monument)
         {
             List<Entry> entries = EligibleEntries(actor, false, monument.GetPosition());
-            var p = new ZPackage(); p.Write(monument.m_uid); p.Write(GetBank(monument, false)?.GetInt(BalanceKey) ?? 0); p.Write(entries.Count);
-            foreach (Entry entry in entries) { p.Write(entry.Id); p.Write(entry.Name); p.Write(entry.Following); p.Write(entry.Summon); p.Write(entry.Distance); }
-            rpc.InvokeRoutedRPC(peer, RosterRpc, p);
+            var roster = new ZPackage(); roster.Write(monument.m_uid); roster.Write(GetBank(monument, false)?.GetInt(BalanceKey) ?? 0); roster.Write(entries.Count);
+            foreach (Entry entry in entries) { roster.Write(entry.Id); roster.Write(entry.Name); roster.Write(entry.Following); roster.Write(entry.Summon); roster.Write(entry.Distance); }
+            rpc.InvokeRoutedRPC(peer, RosterRpc, roster);
         }
         private static void ReceiveRoster(long sender, ZPackage packet)
         {
@@ -238,15 +238,15 @@ namespace DraleVia
         private static void ReceivePay(long sender, ZPackage packet)
         {
             if (!FromHost(sender)) return;
-            long id = packet.ReadLong(), actor = packet.ReadLong(); float need = packet.ReadSingle(), eitrNeed = packet.ReadSingle(); int cores = packet.ReadInt();
+            long id = packet.ReadLong(), actor = packet.ReadLong(); float healthNeed = packet.ReadSingle(), eitrNeed = packet.ReadSingle(); int cores = packet.ReadInt();
             var player = Player.m_localPlayer; bool paid = localPayment != null && localPayment.Id == id;
             if (!paid && localPayment == null && player && player.GetPlayerID() == actor && !player.IsDead())
             {
                 var inventory = player.GetInventory();
                 if (cores > 0 && inventory.CountItems(RecallContent.CoreName) >= cores)
                 { inventory.RemoveItem(RecallContent.CoreName, cores); localPayment = new Payment { Id = id, Actor = actor, Cores = cores }; paid = true; }
-                else if (cores == 0 && RecallContent.IsStaff(player.GetCurrentWeapon()) && !player.IsTeleporting() && RecallContent.CooldownUntil(player) <= RecallContent.Now && player.GetHealth() > need && player.GetEitr() >= eitrNeed * Game.m_eitrRate)
-                { float oldEitr = player.GetEitr(); player.UseHealth(need); player.UseEitr(eitrNeed); localPayment = new Payment { Id = id, Actor = actor, Health = need, Eitr = oldEitr - player.GetEitr() }; paid = true; }
+                else if (cores == 0 && RecallContent.IsStaff(player.GetCurrentWeapon()) && !player.IsTeleporting() && RecallContent.CooldownUntil(player) <= RecallContent.Now && player.GetHealth() > healthNeed && player.GetEitr() >= eitrNeed * Game.m_eitrRate)
+                { float oldEitr = player.GetEitr(); player.UseHealth(healthNeed); player.UseEitr(eitrNeed); localPayment = new Payment { Id = id, Actor = actor, Health = healthNeed, Eitr = oldEitr - player.GetEitr() }; paid = true; }
             }
             ToHost(PaidRpc, id, paid);
         }
@@ -276,7 +276,7 @@ namespace DraleVia
             long owner = data.GetOwner(); if (owner == 0) { owner = LocalPeer; data.SetOwner(owner); }
             arrival.Peer = owner; arrival.NextRetry = Time.unscaledTime + 1.25f;
             if (owner == LocalPeer) { arrival.Moved = Move(data, recall.Id, arrival.Revision, recall.Actor, recall.Action == Request.Staff, arrival.Point); arrival.Done = true; return; }
-            var p = new ZPackage(); p.Write(recall.Id); p.Write(arrival.Id); p.Write(arrival.Revision); p.Write(recall.Actor); p.Write(recall.Action == Request.Staff); p.Write(arrival.Point); rpc.InvokeRoutedRPC(owner, MoveRpc, p);
+            var move = new ZPackage(); move.Write(recall.Id); move.Write(arrival.Id); move.Write(arrival.Revision); move.Write(recall.Actor); move.Write(recall.Action == Request.Staff); move.Write(arrival.Point); rpc.InvokeRoutedRPC(owner, MoveRpc, move);
         }
         private static void ReceiveMove(long sender, ZPackage packet)
         {
@@ -362,7 +362,7 @@ namespace DraleVia
             ZDO monument = ZDOMan.instance.GetZDO(recall.Monument); if (monument != null) SendRoster(recall.Peer, recall.Actor, monument);
         }
         private static void Result(long peer, long id, long actor, bool success, int cooldown, int sickness, string text, ZDOID monument = default)
-        { var p = new ZPackage(); p.Write(id); p.Write(actor); p.Write(success); p.Write(cooldown); p.Write(sickness); p.Write(text); p.Write(monument); rpc.InvokeRoutedRPC(peer, FinishRpc, p); }
+        { var result = new ZPackage(); result.Write(id); result.Write(actor); result.Write(success); result.Write(cooldown); result.Write(sickness); result.Write(text); result.Write(monument); rpc.InvokeRoutedRPC(peer, FinishRpc, result); }
         private static void ReceiveFinish(long sender, ZPackage packet)
         {
             if (!FromHost(sender)) return;

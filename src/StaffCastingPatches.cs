@@ -133,24 +133,24 @@ internal static class ZephyrHealthBridge
 
     internal static void Install(Harmony harmony)
     {
-        if (!BepInEx.Bootstrap.Chainloader.PluginInfos.TryGetValue(ProviderCompatibility.Zephyrfit, out var z)) return;
+        if (!BepInEx.Bootstrap.Chainloader.PluginInfos.TryGetValue(ProviderCompatibility.Zephyrfit, out var info)) return;
         // Safe stays false until every hook is in place, so any failure leaves the bonuses off.
         Safe = false;
         // Only this exact version is hooked.
-        if (z.Metadata.Version.ToString() != "0.1.67")
+        if (info.Metadata.Version.ToString() != "0.1.67")
         {
             Plugin.Log.LogWarning("Dordetor HP bonuses paused for this Zephyrfit build until its health calculation can be verified.");
             return;
         }
         try
         {
-            var type = z.Instance.GetType();
-            var sex = type.Assembly.GetType("Zephyrfit.Taming.SexStats", true);
-            var refresh = AccessTools.DeclaredMethod(sex, "Refresh", [typeof(Character)]);
-            var native = AccessTools.DeclaredMethod(sex, "NativeHealth", [typeof(Character), typeof(float), typeof(bool)]);
+            var type = info.Instance.GetType();
+            var sexStats = type.Assembly.GetType("Zephyrfit.Taming.SexStats", true);
+            var refresh = AccessTools.DeclaredMethod(sexStats, "Refresh", [typeof(Character)]);
+            var native = AccessTools.DeclaredMethod(sexStats, "NativeHealth", [typeof(Character), typeof(float), typeof(bool)]);
             if (refresh?.ReturnType != typeof(void) || native?.ReturnType != typeof(void)) throw new MissingMethodException("Zephyrfit health signatures changed.");
-            healthFactor = AccessTools.MethodDelegate<Func<Character, float>>(AccessTools.DeclaredMethod(sex, "HealthFactor", [typeof(Character)]));
-            supports = AccessTools.MethodDelegate<Func<Component, bool>>(AccessTools.DeclaredMethod(sex, "Supported", [typeof(Component)]));
+            healthFactor = AccessTools.MethodDelegate<Func<Character, float>>(AccessTools.DeclaredMethod(sexStats, "HealthFactor", [typeof(Character)]));
+            supports = AccessTools.MethodDelegate<Func<Component, bool>>(AccessTools.DeclaredMethod(sexStats, "Supported", [typeof(Component)]));
             configReady = AccessTools.StaticFieldRefAccess<bool>(AccessTools.DeclaredField(type, "ConfigReady"));
             harmony.Patch(refresh, transpiler: Hook(nameof(RefreshTranspiler)));
             harmony.Patch(native, prefix: Hook(nameof(ResizePrefix)), postfix: Hook(nameof(ResizePostfix)),
@@ -191,10 +191,10 @@ internal static class ZephyrHealthBridge
         __state = resize; resize = default;
         if (!Safe || !Plugin.Active || !TamedProgression.UsesHealth(__0) || __0.IsDead()) return;
         float maximum = __0.GetMaxHealth(), health = __0.GetHealth(); bool repair = TamedProgression.NeedsZephyrRepair(__0);
-        float value = repair
+        float fraction = repair
             ? TamedStatRules.RecoveredHealthFraction(health, maximum, TamedProgression.EngineMaximum(__0))
             : TamedStatRules.HealthFraction(health, maximum);
-        resize = new Resize { Creature = __0, Fraction = value, Previous = maximum, Repair = repair };
+        resize = new Resize { Creature = __0, Fraction = fraction, Previous = maximum, Repair = repair };
     }
     private static float ReadNativeMaximum(Character creature) { return resize.Creature == creature && !resize.Repair ? TamedProgression.NativeMaximum(creature) : creature.GetMaxHealth(); }
     /// <summary>

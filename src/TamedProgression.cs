@@ -351,12 +351,12 @@ static class TamedProgression
         float desired = 0f;
         if (GainsStats(entry, data, session, origin, summoned))
         {
-            TamedStatBreakdown b = Breakdown(entry, data, session, true, summoned, out _, out _, out _, out float rest);
+            TamedStatBreakdown breakdown = Breakdown(entry, data, session, true, summoned, out _, out _, out _, out float blend);
             // Summons are level-one by design. Wild creatures briefly retain the prefab's native higher-level
             // tier, then blend back while keeping owner-skill strength.
             float baseline = summoned ? native
                 : entry.Character.GetLevel() > 1
-                    ? TamedStatRules.BlendedBaseline(entry.BaseHealth, native, rest)
+                    ? TamedStatRules.BlendedBaseline(entry.BaseHealth, native, blend)
                     : entry.BaseHealth;
             // Runaway third-party values are visibly wrong and the next refresh can retry even when our own
             // additive subtraction was safe; Zephyr is the known case, but this rule is not Zephyr-specific.
@@ -364,11 +364,11 @@ static class TamedProgression
             // Any unsupported or non-finite case sets desired to zero. That removes previously
             // added health instead of keeping a stale bonus.
             desired = HealthSupported && ZephyrHealthBridge.Safe && safeBaseline
-                ? Math.Max(0f, baseline * b.Health) : 0f;
-            entry.Damage = b.Damage;
-            entry.StarScalingBlend = rest;
-            entry.Movement = b.Bond.Movement;
-            entry.AttackSpeed = b.Bond.AttackSpeed;
+                ? Math.Max(0f, baseline * breakdown.Health) : 0f;
+            entry.Damage = breakdown.Damage;
+            entry.StarScalingBlend = blend;
+            entry.Movement = breakdown.Bond.Movement;
+            entry.AttackSpeed = breakdown.Bond.AttackSpeed;
         }
         // With nothing added, nothing to remove and no fraction requested, there is nothing to
         // write.
@@ -568,8 +568,8 @@ static class TamedProgression
         bool summoned = IsSummon(entry, data);
         if (!GainsStats(entry, data, session, ReadOrigin(data), summoned))
             return (0f, 0f);
-        TamedStatBreakdown b = Breakdown(entry, data, session, false, summoned, out _, out _, out _, out float rest);
-        return (b.Damage, character.GetLevel() > 1 ? rest : 0f);
+        TamedStatBreakdown breakdown = Breakdown(entry, data, session, false, summoned, out _, out _, out _, out float blend);
+        return (breakdown.Damage, character.GetLevel() > 1 ? blend : 0f);
     }
 
     internal static bool UsesHealth(Character character)
@@ -607,8 +607,8 @@ static class TamedProgression
         TamedStatBreakdown bonus = Breakdown(entry, data, session, false, summoned, out float taming, out float leadership, out string preset, out float scaling);
         float added = data.GetFloat(AppliedHpKey, 0f);
         string source = summoned ? "Summoned" : origin == DomesticOrigin.Tamed ? "Naturally tamed" : "Domesticated offspring";
-        string spirit = session.Provider == 1 ? "Balrond" :
-            session.Provider == 2 ? "Dordetor" : "Unavailable";
+        string providerName = session.Provider == TamingExperience.BalrondProvider ? "Balrond" :
+            session.Provider == TamingExperience.DordetorProvider ? "Dordetor" : "Unavailable";
         long owner = data.GetLong(CompanionState.OwnerKey, 0L);
         float maximum = NativeMaximum(data, character.GetMaxHealth());
         var result = new System.Text.StringBuilder(source);
@@ -620,7 +620,7 @@ static class TamedProgression
             if (owner != 0)
                 result.AppendFormat(
                     "\nOwner Taming {0:0.#} ({1}) · Leadership {2:0.#}",
-                    taming, spirit, leadership);
+                    taming, providerName, leadership);
             StatPreviewText.AppendBonus(result, "Domestication", bonus.Domestic);
             StatPreviewText.AppendBonus(result, "Taming", bonus.Taming);
             StatPreviewText.AppendBonus(result, "Leadership", bonus.Leadership);

@@ -335,9 +335,9 @@ internal static class TamingExperience {
   /// </summary>
   internal static bool EatOne(ItemDrop item) {
     var dropperId = Plugin.Active ? FoodDropperFromWorld(item) : 0;
-    var remove = item.RemoveOne();
-    eatenFood = remove && dropperId != 0 ? (item, dropperId) : default;
-    return remove;
+    var removed = item.RemoveOne();
+    eatenFood = removed && dropperId != 0 ? (item, dropperId) : default;
+    return removed;
   }
   private static long FoodDropperFromWorld(ItemDrop item) =>
       GameAccess.Data(item)?.GetLong(DropperKey) ?? 0;
