@@ -190,8 +190,8 @@ namespace DraleVia
         internal static MonsterAI Monster(Tameable tame) { var value = MonsterField(tame); return value ? value : tame.GetComponent<MonsterAI>(); }
         internal static Tameable Tame(BaseAI ai) { var value = TameField(ai); return value ? value : ai.GetComponent<Tameable>(); }
         internal static bool Tamed(ZDO zdo) { return zdo != null && zdo.GetBool(ZDOVars.s_tamed, false); }
-        internal static String SavedFollow(ZDO zdo) { return zdo.GetString(ZDOVars.s_follow, ""); }
-        internal static Int64 PlayerId(ZDO zdo) { return zdo == null ? 0L : zdo.GetLong(ZDOVars.s_playerID, 0L); }
+        internal static string SavedFollow(ZDO zdo) { return zdo.GetString(ZDOVars.s_follow, ""); }
+        internal static long PlayerId(ZDO zdo) { return zdo == null ? 0L : zdo.GetLong(ZDOVars.s_playerID, 0L); }
         /// <summary>
         /// Prefers the recorded original summoner. The owner key is used only for states flagged as
         /// summons that recorded none.
@@ -210,8 +210,8 @@ namespace DraleVia
             Character character = prefab ? prefab.GetComponent<Character>() : null;
             return character ? character.m_name : "";
         }
-        internal static Boolean Ready { get { return ObjectsField != null; } }
-        internal static System.Collections.Generic.Dictionary<ZDOID, ZDO> Objects { get { return ZDOMan.instance == null ? null : ObjectsField?.GetValue(ZDOMan.instance) as System.Collections.Generic.Dictionary<ZDOID, ZDO>; } }
+        internal static bool Ready { get { return ObjectsField != null; } }
+        internal static Dictionary<ZDOID, ZDO> Objects { get { return ZDOMan.instance == null ? null : ObjectsField?.GetValue(ZDOMan.instance) as Dictionary<ZDOID, ZDO>; } }
         internal static GameObject Instance(ZDOID id) { return !ZNetScene.instance ? null : ZNetScene.instance.FindInstance(id); }
         internal static GameObject Prefab(ZDO zdo) { return !ZNetScene.instance ? null : ZNetScene.instance.GetPrefab(zdo.GetPrefab()); }
         internal static Character Target(Player player) { GameObject hover = player.GetHoverObject(); Character character = hover ? hover.GetComponentInParent<Character>() : null; return character ? character : player.GetHoverCreature(); }

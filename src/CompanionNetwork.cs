@@ -258,7 +258,7 @@ namespace DraleVia
         private static void ReceiveBounds(long sender, ZPackage packet)
         {
             // Only the current server peer may push settings.
-            if (IsHost || (ZNet.instance == null) || ZNet.instance.GetServerPeer()?.m_uid != sender) return;
+            if (IsHost || ZNet.instance == null || ZNet.instance.GetServerPeer()?.m_uid != sender) return;
             try
             {
                 if (packet.ReadInt() != Protocol) return;
@@ -963,7 +963,7 @@ namespace DraleVia
 
         private static void ReceiveApply(long sender, ZPackage payload)
         {
-            if (IsHost || (ZNet.instance == null) || ZNet.instance.GetServerPeer()?.m_uid != sender) return;
+            if (IsHost || ZNet.instance == null || ZNet.instance.GetServerPeer()?.m_uid != sender) return;
             try
             {
                 if (payload.ReadInt() != Protocol) return;
@@ -1115,7 +1115,7 @@ namespace DraleVia
 
         private static void ReceiveResult(long sender, ZPackage packet)
         {
-            if (IsHost || (ZNet.instance == null) || ZNet.instance.GetServerPeer()?.m_uid != sender) return;
+            if (IsHost || ZNet.instance == null || ZNet.instance.GetServerPeer()?.m_uid != sender) return;
             // While the slot display is open, any result clears the throttle, so roster counts
             // update right after a command.
             try { if (packet.ReadInt() != Protocol) return; if (CompanionMenu.ShowsSlots) nextBoundsRequest=0f; Plugin.Notify(packet.ReadString()); }

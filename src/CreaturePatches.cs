@@ -104,8 +104,8 @@ internal static class CreaturePatches {
 
     // Jotunn can run its Awake wrapper before Valheim activates the ZNetView on this object.
     var view = GameAccess.View(__instance);
-    // The (bool) cast applies Unity's destroyed-object check before IsValid.
-    if (!(bool)view || !view.IsValid()) {
+    // Unity's bool conversion applies the destroyed-object check before IsValid.
+    if (!view || !view.IsValid()) {
       return;
     }
 
@@ -133,7 +133,7 @@ internal static class CreaturePatches {
     if (!__state) return;
     var view = GameAccess.View(__instance);
     // Only the valid ZDO owner records state, so a single client writes it.
-    if (!(bool)view || !view.IsValid() || !view.IsOwner()) return;
+    if (!view || !view.IsValid() || !view.IsOwner()) return;
     var data = view.GetZDO();
     GameAccess.RecordRuntimeTameable(__instance, data);
     Loyalty.OnTamed(__instance, data);
@@ -251,7 +251,7 @@ internal static class CreaturePatches {
     if (data.GetLong(CompanionState.RevisionKey, 0) != 0) return false;
     var monster = __instance.GetComponent<MonsterAI>();
     // Without a MonsterAI, or while a follow target is already set, the native command is skipped.
-    if (!(bool)monster || monster.GetFollowTarget()) return false;
+    if (!monster || monster.GetFollowTarget()) return false;
     var summon = GameAccess.IsSummon(__instance, data);
     var savedFollow = GameAccess.SavedFollow(data).Length != 0;
     // The postfix converts only a summon with no saved follow name, and only while summons are
@@ -265,7 +265,7 @@ internal static class CreaturePatches {
   private static void CommandPostfix(Tameable __instance, long __0, ZDOID __1, bool __state) {
     if (!__state) return;
     var view = GameAccess.View(__instance);
-    if (!(bool)view || !view.IsValid() || !view.IsOwner()) return;
+    if (!view || !view.IsValid() || !view.IsOwner()) return;
     var monster = __instance.GetComponent<MonsterAI>();
     var data = view.GetZDO();
     var summoner = monster ? monster.GetFollowTarget() : null;
@@ -321,7 +321,7 @@ internal static class CreaturePatches {
     // double-removal and preserve the fail-closed behavior during partial propagation.
     if (data.GetInt(GameAccess.StaffCastLimitKey, 0) > 0) return new List<Character>();
     var followTarget = summon.GetComponent<MonsterAI>().GetFollowTarget();
-    if ((bool)followTarget && followTarget.GetComponent<Player>() is { } player) {
+    if (followTarget && followTarget.GetComponent<Player>() is { } player) {
       var id = player.GetPlayerID();
       // A zero player ID leaves the native candidate list untouched.
       if (id == 0) return characters;
@@ -367,7 +367,7 @@ internal static class CreaturePatches {
 
   private static void CharacterHoverPostfix(Character __instance, ref string __result) {
     // Creatures with a Tameable are handled by the Tameable hover patch. Skip the duplicate here.
-    if (!(bool)__instance.GetComponent<Tameable>()) AppendHover(__instance, null, ref __result);
+    if (!__instance.GetComponent<Tameable>()) AppendHover(__instance, null, ref __result);
   }
 
   private static void AppendHover(UnityEngine.Component creature, Tameable tame, ref string text) {

@@ -111,7 +111,7 @@ namespace DraleVia
             var saved = data.GetFloat(ValueKey, -1f);
             // A saved value is shown even for creatures that are not eligible. Otherwise a preview
             // uses the 0.5 midpoint roll and stores nothing.
-            if (saved >= 0f) return Mathf.CeilToInt((float)Math.Min(100f, saved));
+            if (saved >= 0f) return Mathf.CeilToInt(Math.Min(100f, saved));
             if (!GameAccess.Eligible(creature.GetComponent<Tameable>())) return null;
             return Mathf.CeilToInt(Value(data, Profile(rules, data, creature), Stars(creature)));
         }
@@ -120,7 +120,7 @@ namespace DraleVia
         {
             var value = data.GetFloat(EffectivenessKey, -1f);
             // The negated comparison also maps NaN to no value.
-            return !(value >= 0f) ? (int?)null : Mathf.RoundToInt((float)Math.Min(100f, value));
+            return !(value >= 0f) ? null : Mathf.RoundToInt(Math.Min(100f, value));
         }
 
         internal static bool RefusesFollow(ZDO data) =>

@@ -178,7 +178,7 @@ static class TamedProgression
 
     static bool GainsStats(Creature entry, ZDO data, SessionRules session, DomesticOrigin origin, bool summoned)
     {
-        if (!session.Enabled || GameAccess.Tamed(data) == false || Loyalty.BondBroken(data)
+        if (!session.Enabled || !GameAccess.Tamed(data) || Loyalty.BondBroken(data)
             || Plugin.Settings.ExcludedPrefabs.Contains(entry.Prefab))
             return false;
         if (!summoned)
@@ -209,7 +209,7 @@ static class TamedProgression
         entry.Tame = tame;
         ZDO data = entry.View.GetZDO();
         if (!GameAccess.Tamed(data) || IsExcluded(entry, data) || !IsNaturalPrefab(tame)
-            || CompletedTaming(data) == false)
+            || !CompletedTaming(data))
             return;
         // Picking a tamed adult up or moving the prefab is not a second taming.
         if (ReadOrigin(data) == DomesticOrigin.Unknown)
@@ -542,7 +542,7 @@ static class TamedProgression
     {
         if (!Enabled || !character || !byCharacter.TryGetValue(character, out Creature entry)
             || entry.Damage <= 0f || !entry.View.IsValid() || !entry.View.IsOwner()
-            || GameAccess.Tamed(entry.View.GetZDO()) == false)
+            || !GameAccess.Tamed(entry.View.GetZDO()))
             return (0f, 0f);
         // Zephyr owns level 2 through 10; level one has no star row to scale.
         return (entry.Damage, character.GetLevel() > 1 ? entry.StarScalingBlend : 0f);
@@ -611,7 +611,7 @@ static class TamedProgression
             session.Provider == TamingExperience.DordetorProvider ? "Dordetor" : "Unavailable";
         long owner = data.GetLong(CompanionState.OwnerKey, 0L);
         float maximum = NativeMaximum(data, character.GetMaxHealth());
-        var result = new System.Text.StringBuilder(source);
+        var result = new StringBuilder(source);
         if (preset != null) result.Append(" · ").Append(preset);
         result.Append("\nBase max HP ").Append(StatPreviewText.Amount(maximum));
         if (added > 0) result.Append(" + ").Append(StatPreviewText.Amount(added)).Append(" Dordetor");
