@@ -146,9 +146,9 @@ namespace DraleVia
             // SummonKey is 1.
             if (!GameAccess.Tamed(data) || data.GetLong(CompanionState.RevisionKey) == 0L)
                 return false;
-            var tamed = GameAccess.Tame(ai);
-            if (!GameAccess.Eligible(tamed)) return false;
-            return data.GetLong(CompanionState.SummonKey) == 1L || !GameAccess.IsSummon(tamed, data);
+            var tame = GameAccess.Tame(ai);
+            if (!GameAccess.Eligible(tame)) return false;
+            return data.GetLong(CompanionState.SummonKey) == 1L || !GameAccess.IsSummon(tame, data);
         }
 
         /// <summary>
@@ -476,7 +476,7 @@ namespace DraleVia
             var currentTarget = monster.GetFollowTarget();
             var playerTarget = currentTarget && (summon || controller != 0L)
                 ? currentTarget.GetComponent<Player>() : null;
-            var playerOwner = playerTarget ? playerTarget.GetPlayerID() : 0L;
+            var targetPlayerId = playerTarget ? playerTarget.GetPlayerID() : 0L;
             var summonerId = 0L;
             Player summoner = null;
             if (summon)
@@ -489,7 +489,7 @@ namespace DraleVia
                     return false;
                 }
                 summonerId = GameAccess.SummonerId(data);
-                summoner = playerTarget && playerOwner == summonerId
+                summoner = playerTarget && targetPlayerId == summonerId
                     ? playerTarget : GameAccess.FindPlayer(summonerId);
                 // Absence advances the logout timer; presence resets it. If not yet unsummoned,
                 // the follow target is still restored below.
@@ -505,7 +505,7 @@ namespace DraleVia
             {
                 if (currentTarget) monster.SetFollowTarget(null);
             }
-            else if (!playerTarget || playerOwner != controller)
+            else if (!playerTarget || targetPlayerId != controller)
             {
                 // Reuses the summoner lookup when the controller is the summoner.
                 var player = controller == summonerId ? summoner : GameAccess.FindPlayer(controller);
